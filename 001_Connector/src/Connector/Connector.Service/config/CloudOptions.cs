@@ -1,0 +1,7 @@
+namespace Connector.Service.config
+{
+    public class CloudOptions
+    {
+        public Uri? Uri { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+using Connector.Shared.Models;
+using Connector.Shared.Utils;
+
+namespace Connector.Tray.Views
+{
+    public partial class DeviceEditWindow : Window
+    {
+        public DeviceEditWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
