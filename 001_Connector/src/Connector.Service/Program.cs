@@ -9,6 +9,9 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
+        // Code-page encodings (GBK, GB2312, ...) that analyzers may be set to
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
         await Host.CreateDefaultBuilder(args)
             .UseWindowsService()
             .ConfigureServices((hostContext, services) =>

@@ -216,7 +216,7 @@ public class RalvaZoDicomService : DicomService, IDicomCStoreProvider, IDicomCEc
             {
                 existing.PayloadJson = payloadJson;
                 // Reset state if needed
-                if (existing.Status == QueueItemStatus.Success || existing.Status == QueueItemStatus.Failed)
+                if (existing.Status == QueueItemStatus.Synced || existing.Status == QueueItemStatus.Failed)
                 {
                     existing.Status = QueueItemStatus.Pending;
                     existing.ErrorMessage = null;

@@ -258,25 +258,25 @@ public sealed class NetworkListener : IConnectorListener
             if (messageType?.StartsWith("ORU") == true)
             {
                 ackMessage = Hl7Protocol.BuildAckMessage(
-                    messageControlId: controlId,
-                    sendingApplication: "GalvoRo",
-                    receivingApplication: sendingApp ?? "YHLO",
-                    sendingFacility: "",
-                    acknowledgmentCode: "AA",
+                    originalMessageControlId: controlId,
+                    sendingApp: "GalvoRo",
+                    receivingApp: sendingApp ?? "YHLO",
+                    receivingFacility: "",
+                    ackCode: "AA",
                     textMessage: "Message accepted",
-                    delimiter: "0"
+                    errorCode: "0"
                 );
             }
             else if (messageType?.StartsWith("DSR") == true || messageType?.StartsWith("QRY") == true)
             {
                 ackMessage = Hl7Protocol.BuildAckQ03Message(
-                    messageControlId: controlId,
-                    sendingApplication: "GalvoRo",
-                    receivingApplication: sendingApp ?? "YHLO",
-                    sendingFacility: "",
-                    acknowledgmentCode: "AA",
+                    originalMessageControlId: controlId,
+                    sendingApp: "GalvoRo",
+                    receivingApp: sendingApp ?? "YHLO",
+                    receivingFacility: "",
+                    ackCode: "AA",
                     textMessage: "Message accepted",
-                    delimiter: "0"
+                    errorCode: "0"
                 );
             }
             else

@@ -61,7 +61,7 @@ namespace Connector.Service.Services
                 // Find studies that have gone quiet (last update > 10s ago)
                 var quietThreshold = DateTime.UtcNow.AddSeconds(-10);
                 
-                var pendingItems = col.Find(q => q.Type == QueueItemType.Study && 
+                var pendingItems = col.Find(q => q.Type == QueueItemType.Image && 
                                                  q.Status == QueueItemStatus.Pending && 
                                                  q.LastUpdated < quietThreshold)
                                      .ToList()

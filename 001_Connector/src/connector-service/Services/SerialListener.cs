@@ -248,8 +248,8 @@ public sealed class SerialListener : IConnectorListener, IDisposable
                     ackMessage = Hl7Protocol.BuildAckMessage(
                         originalMessageControlId: messageControlId,
                         sendingApp: "GalvoRo",
-                        sendingFacility: sendingApp ?? "YHLO",
-                        acknowledgmentCode: "AA",
+                        receivingApp: sendingApp ?? "YHLO",
+                        ackCode: "AA",
                         textMessage: "Message accepted",
                         errorCode: "0"
                     );
@@ -260,8 +260,8 @@ public sealed class SerialListener : IConnectorListener, IDisposable
                     ackMessage = Hl7Protocol.BuildAckQ03Message(
                         originalMessageControlId: messageControlId,
                         sendingApp: "GalvoRo",
-                        sendingFacility: sendingApp ?? "YHLO",
-                        acknowledgmentCode: "AA",
+                        receivingApp: sendingApp ?? "YHLO",
+                        ackCode: "AA",
                         textMessage: "Message accepted",
                         errorCode: "0"
                     );

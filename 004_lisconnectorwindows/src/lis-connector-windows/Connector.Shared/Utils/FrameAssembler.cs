@@ -17,7 +17,7 @@ public sealed class FrameAssembler
     private readonly TimeSpan _idleGap = TimeSpan.FromSeconds(2);
     private readonly object _lock = new object();
     private readonly Encoding _encoding;
-    private int _expectedAstmFrameNumber = 0;  // For ASTM frame sequencing
+    private int _expectedAstmFrameNumber = 1;  // For ASTM frame sequencing
 
     public FrameAssembler(string protocol, Encoding? encoding = null)
     {
@@ -88,7 +88,7 @@ public sealed class FrameAssembler
                     _byteBuffer.Clear();
                 }
                 
-                _expectedAstmFrameNumber = 0;
+                _expectedAstmFrameNumber = 1;
                 return result;
             }
 
@@ -113,7 +113,7 @@ public sealed class FrameAssembler
         if (frame == null)
         {
             // Invalid frame, reset sequence
-            _expectedAstmFrameNumber = 0;
+            _expectedAstmFrameNumber = 1;
             continue;
         }
 
@@ -122,7 +122,7 @@ public sealed class FrameAssembler
         {
             // Out of sequence - reset buffer
             _astmMessageBuffer.Clear();
-            _expectedAstmFrameNumber = 0;
+            _expectedAstmFrameNumber = 1;
             continue;
         }
 
@@ -135,7 +135,7 @@ public sealed class FrameAssembler
         {
             var completeMessage = _astmMessageBuffer.ToString();
             _astmMessageBuffer.Clear();
-            _expectedAstmFrameNumber = 0;
+            _expectedAstmFrameNumber = 1;
 
             // Check if message has L record (complete message)
             if (AstmProtocol.IsMessageComplete(completeMessage))
@@ -231,7 +231,7 @@ public sealed class FrameAssembler
             _byteBuffer.Clear();
             _astmMessageBuffer.Clear();
             _lastDataTime = DateTime.MinValue;
-            _expectedAstmFrameNumber = 0;
+            _expectedAstmFrameNumber = 1;
         }
     }
 }
