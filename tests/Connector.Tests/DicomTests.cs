@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using Connector.Shared.Data;
+using Connector.Shared.Utils;
+using LiteDB;
+using Xunit;
+
+namespace Connector.Tests;
+
+[Collection("Service")]
+public class DicomTests(ServiceFixture fx)
+{
+    private static string Run(string tool, string args)
+    {
+        using var process = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} {args}: {output}");
+        return output;
+    }
+
+    private static string Image(string study, string sop, string patientId, string patientName)
+    {
+        var dump = Path.Combine(Path.GetTempPath(), $"galvoro-{sop}.dump");
+        File.WriteAllText(dump, $"""
+            (0008,0016) UI =SecondaryCaptureImageStorage
+            (0008,0018) UI [{sop}]
+            (0010,0010) PN [{patientName}]
+            (0010,0020) LO [{patientId}]
+            (0020,000d) UI [{study}]
+            (0020,000e) UI [{study}.1]
+            (7fe0,0010) OB 01\02\03\04
+            """);
+        var file = Path.ChangeExtension(dump, ".dcm");
+        Run("dump2dcm", $"+te {dump} {file}");
+        return file;
+    }
+
+    private static void Store(params string[] files) =>
+        Run("storescu", $"-aec GALVORO_SCP 127.0.0.1 {ServiceFixture.DicomPort} {string.Join(' ', files)}");
+
+    private static QueueItem? Row(string study)
+    {
+        using var db = new LiteDatabase($"Filename={Path.Combine(Paths.AppData, "connector.db")};Connection=Shared");
+        return db.GetCollection<QueueItem>("queue").FindOne(q => q.RunId == study);
+    }
+
+    private string Uploaded(string study) => Path.Combine(fx.CloudDir, "dicom", study + ".json");
+
+    [Fact]
+    public async Task StoredStudies_AreSavedQueuedZippedUploadedAndRemoved()
+    {
+        const string a = "1.2.826.0.1.3680043.10.99.11", b = "1.2.826.0.1.3680043.10.99.12";
+        Run("echoscu", $"-aec GALVORO_SCP 127.0.0.1 {ServiceFixture.DicomPort}");
+
+        Store(Image(a, a + ".1.1", "PAT011", "DOE^JANE"), Image(a, a + ".1.2", "PAT011", "DOE^JANE"), Image(b, b + ".1.1", "PAT012", "ROE^RICHARD"));
+
+        var received = Path.Combine(Paths.AppData, "Received");
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(received, a), "*.dcm").Length);
+        Assert.True(File.Exists(Path.Combine(received, b, b + ".1.1.dcm")));
+        Assert.Equal(QueueItemStatus.Pending, Row(a)!.Status);
+        Assert.Equal("DICM", File.ReadAllText(Path.Combine(received, b, b + ".1.1.dcm"))[128..132]);
+
+        await ServiceFixture.Until(() => File.Exists(Uploaded(a)) && File.Exists(Uploaded(b)), 40);
+        Assert.Equal("{\"PatientID\":\"PAT011\",\"PatientName\":\"DOE^JANE\"}", File.ReadAllText(Uploaded(a)));
+        Assert.Contains("\"PatientID\":\"PAT012\"", File.ReadAllText(Uploaded(b)));
+        using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.ChangeExtension(Uploaded(a), ".zip")))
+            Assert.Equal(new[] { a + ".1.1.dcm", a + ".1.2.dcm" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+        Assert.False(Directory.Exists(Path.Combine(received, a)));
+        Assert.Equal(QueueItemStatus.Synced, Row(b)!.Status);
+    }
+
+    [Fact]
+    public async Task FailedUpload_EndsFailedAndIsUploadedWhenTheStudyIsSentAgain()
+    {
+        const string c = "1.2.826.0.1.3680043.10.99.13";
+        var image = Image(c, c + ".1.1", "PAT013", "POE^EDGAR");
+        fx.Cloud.Stop();
+        try
+        {
+            Store(image);
+            await ServiceFixture.Until(() => Row(c)?.Status == QueueItemStatus.Failed, 40);
+        }
+        finally
+        {
+            fx.Restart();
+        }
+        Assert.False(string.IsNullOrEmpty(Row(c)!.ErrorMessage));
+        Assert.False(File.Exists(Uploaded(c)));
+
+        Store(image);
+        await ServiceFixture.Until(() => File.Exists(Uploaded(c)), 40);
+        Assert.Equal(QueueItemStatus.Synced, Row(c)!.Status);
+    }
+}
