@@ -52,6 +52,7 @@ namespace Connector.Tray.ViewModels
         public string _deviceName = "New Device";
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(IsDicom))]
         public string _protocol = "ASTM";
 
         [ObservableProperty]

@@ -7,7 +7,7 @@ using Connector.Shared.Services;
 using Connector.Shared.Utils;
 using Connector.Tray.Helpers;
 using Connector.Tray.Views;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace Connector.Tray
 {
@@ -96,6 +96,7 @@ namespace Connector.Tray
                     IconSource = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/icon.ico")),
                     ToolTipText = "GalvoRo Connector"
                 };
+                _trayIcon.ForceCreate();
                 Log($"Tray icon created");
 
                 // Create context menu

@@ -1,4 +1,7 @@
+using System.Linq;
 using System.Windows;
+using Connector.Shared.Utils;
+using Connector.Tray.ViewModels;
 
 namespace Connector.Tray.Views
 {
@@ -7,6 +10,21 @@ namespace Connector.Tray.Views
         public DashboardWindow()
         {
             InitializeComponent();
+            LoadDevices();
+        }
+
+        private void LoadDevices()
+        {
+            DeviceList.ItemsSource = ConfigStore.Load().Devices.Select(d => new DeviceViewModel(d)).ToList();
+        }
+
+        private void EditDevice_Click(object sender, RoutedEventArgs e)
+        {
+            if (DeviceList.SelectedItem is DeviceViewModel device)
+            {
+                new DeviceEditWindow(device.Model) { Owner = this }.ShowDialog();
+                LoadDevices();
+            }
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -10,5 +10,10 @@ namespace Connector.Tray.Views
         {
             InitializeComponent();
         }
+
+        public DeviceEditWindow(DeviceProfile profile) : this()
+        {
+            DataContext = new ViewModels.DeviceEditViewModel(profile) { CloseAction = Close };
+        }
     }
 }

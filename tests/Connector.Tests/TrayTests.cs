@@ -1,0 +1,77 @@
+using System.IO.Compression;
+using Connector.Tray.Helpers;
+using Connector.Tray.Services;
+using Xunit;
+
+namespace Connector.Tests;
+
+[Collection("Service")]
+public class TrayKeyCheckTests(ServiceFixture fx)
+{
+    [Fact]
+    public async Task KeyCheck_PassesAKnownKeyAndThrowsWithTheReasonForARefusedOne()
+    {
+        var api = new ApiClient();
+
+        await api.LoginWithConnectorKeyAsync(fx.Config.Devices[0].ConnectorKey);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => api.LoginWithConnectorKeyAsync("unknown-key-000"));
+        Assert.Contains("401", refused.Message);
+    }
+
+    [Fact]
+    public async Task KeyCheck_ThrowsReadablyWhenTheCloudCannotBeReached()
+    {
+        fx.Cloud.Stop();
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new ApiClient().LoginWithConnectorKeyAsync("key"));
+            Assert.StartsWith("Cannot reach the cloud:", error.Message);
+        }
+        finally
+        {
+            fx.Restart();
+        }
+    }
+}
+
+public class TrayExportLogsTests
+{
+    [Fact]
+    public void ExportLogs_ZipsRecentLogsQueueAndARedactedConfig()
+    {
+        var root = Directory.CreateTempSubdirectory("galvoro-export-").FullName;
+        try
+        {
+            var logs = Directory.CreateDirectory(Path.Combine(root, "logs")).FullName;
+            var queue = Directory.CreateDirectory(Path.Combine(root, "queue")).FullName;
+            File.WriteAllText(Path.Combine(logs, "connector-20261210.log"), "recent");
+            File.WriteAllText(Path.Combine(logs, "connector-20261001.log"), "old");
+            File.SetLastWriteTimeUtc(Path.Combine(logs, "connector-20261001.log"), DateTime.UtcNow.AddDays(-20));
+            File.WriteAllText(Path.Combine(queue, "frame1.json"), "{}");
+            var config = Path.Combine(root, "config.json");
+            File.WriteAllText(config, """
+                {
+                  "ingestToken": "top-secret-1",
+                  "bearerToken" : "top-secret-2",
+                  "devices": [ { "name": "A", "token": "top-secret-3", "ingestToken": null }, { "token": "top-secret-4" } ]
+                }
+                """);
+
+            var zipPath = ExportLogs.Export(Path.Combine(root, "desktop"), logs, queue, config, retentionDays: 7);
+
+            using var zip = ZipFile.OpenRead(zipPath);
+            Assert.Equal(new[] { "config.redacted.json", "logs/connector-20261210.log", "queue/frame1.json" },
+                zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+            var redacted = new StreamReader(zip.GetEntry("config.redacted.json")!.Open()).ReadToEnd();
+            Assert.DoesNotContain("top-secret", redacted);
+            Assert.Contains("\"bearerToken\" :\"[REDACTED]\"", redacted);
+            Assert.Contains("\"ingestToken\":null", redacted);
+            Assert.Contains("\"name\": \"A\"", redacted);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+}
