@@ -175,6 +175,22 @@ public class ServiceTests(ServiceFixture fx)
     }
 
     [Fact]
+    public async Task AstmSerial_ResetsTheLinkAfterItsTimeout()
+    {
+        using var port = OpenAnalyzerSide(ServiceFixture.AstmPty);
+        port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
+        Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
+        port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
+        Assert.Equal(AstmProtocol.NAK, ReadSerial(port, 1)[0]);            // still receiving
+
+        await Task.Delay(TimeSpan.FromSeconds(16));                         // the link layer's 15 s timeout
+        port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
+
+        Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
+        port.Write(new[] { AstmProtocol.EOT }, 0, 1);
+    }
+
+    [Fact]
     public async Task Hl7Serial_AnswersWithAckR01()
     {
         using var port = OpenAnalyzerSide(ServiceFixture.Hl7Pty);
