@@ -59,6 +59,14 @@ public class ServiceTests(ServiceFixture fx)
         return port;
     }
 
+    private static async Task<SerialPort> OpenAstmAnalyzerAsync()
+    {
+        var port = OpenAnalyzerSide(ServiceFixture.AstmPty);
+        port.Write(new[] { AstmProtocol.EOT }, 0, 1);   // the link back to idle, whatever a test before left
+        await Task.Delay(300);
+        return port;
+    }
+
     [Fact]
     public async Task Start_LogsAndServesTheStateFromConfig()
     {
@@ -147,7 +155,7 @@ public class ServiceTests(ServiceFixture fx)
     [Fact]
     public async Task AstmSerial_AcksTheEnqAndTheMessage()
     {
-        using var port = OpenAnalyzerSide(ServiceFixture.AstmPty);
+        using var port = await OpenAstmAnalyzerAsync();
 
         port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
         Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
@@ -165,7 +173,9 @@ public class ServiceTests(ServiceFixture fx)
     [Fact]
     public async Task AstmSerial_CompletesAMessageAfterAnIdleGap()
     {
-        using var port = OpenAnalyzerSide(ServiceFixture.AstmPty);
+        using var port = await OpenAstmAnalyzerAsync();
+        port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
+        Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
         var frame = AstmProtocol.BuildFrame(1, "H|\\^&|||XP-100\rO|1|IDLE001\r", false);   // no final frame follows
 
         port.Write(frame, 0, frame.Length);
@@ -177,7 +187,7 @@ public class ServiceTests(ServiceFixture fx)
     [Fact]
     public async Task AstmSerial_ResetsTheLinkAfterItsTimeout()
     {
-        using var port = OpenAnalyzerSide(ServiceFixture.AstmPty);
+        using var port = await OpenAstmAnalyzerAsync();
         port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
         Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
         port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
@@ -187,7 +197,6 @@ public class ServiceTests(ServiceFixture fx)
         port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
 
         Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
-        port.Write(new[] { AstmProtocol.EOT }, 0, 1);
     }
 
     [Fact]
