@@ -93,7 +93,8 @@ public sealed class ServiceFixture : IAsyncLifetime
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met in time");
+            if (DateTime.UtcNow > end)
+                throw new TimeoutException("condition not met in time; the connector's log ends:\n" + string.Join('\n', Log().Split('\n').TakeLast(40)));
             await Task.Delay(100);
         }
     }
