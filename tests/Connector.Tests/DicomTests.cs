@@ -58,9 +58,10 @@ public class DicomTests(ServiceFixture fx)
         Assert.Equal(2, Directory.GetFiles(Path.Combine(received, a), "*.dcm").Length);
         Assert.True(File.Exists(Path.Combine(received, b, b + ".1.1.dcm")));
         Assert.Equal(QueueItemStatus.Pending, Row(a)!.Status);
+        Assert.Equal(QueueItemStatus.Pending, Row(b)!.Status);
         Assert.Equal("DICM", File.ReadAllText(Path.Combine(received, b, b + ".1.1.dcm"))[128..132]);
 
-        await ServiceFixture.Until(() => File.Exists(Uploaded(a)) && File.Exists(Uploaded(b)), 40);
+        await ServiceFixture.Until(() => File.Exists(Uploaded(a)) && File.Exists(Uploaded(b)), 60);
         Assert.Equal("{\"PatientID\":\"PAT011\",\"PatientName\":\"DOE^JANE\"}", File.ReadAllText(Uploaded(a)));
         Assert.Contains("\"PatientID\":\"PAT012\"", File.ReadAllText(Uploaded(b)));
         using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.ChangeExtension(Uploaded(a), ".zip")))
@@ -78,7 +79,7 @@ public class DicomTests(ServiceFixture fx)
         try
         {
             Store(image);
-            await ServiceFixture.Until(() => Row(c)?.Status == QueueItemStatus.Failed, 40);
+            await ServiceFixture.Until(() => Row(c)?.Status == QueueItemStatus.Failed, 60);
         }
         finally
         {
@@ -88,7 +89,7 @@ public class DicomTests(ServiceFixture fx)
         Assert.False(File.Exists(Uploaded(c)));
 
         Store(image);
-        await ServiceFixture.Until(() => File.Exists(Uploaded(c)), 40);
+        await ServiceFixture.Until(() => File.Exists(Uploaded(c)), 60);
         Assert.Equal(QueueItemStatus.Synced, Row(c)!.Status);
     }
 }

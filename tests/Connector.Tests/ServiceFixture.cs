@@ -58,7 +58,8 @@ public sealed class ServiceFixture : IAsyncLifetime
         ConfigStore.Save(Config);
 
         _worker = new Worker();
-        await _worker.StartAsync(CancellationToken.None);
+        await _worker.StartAsync(CancellationToken.None);                  // ExecuteAsync goes on in the background
+        await Until(() => Log().Contains("GalvoRo Connector Service started successfully"), 30);
         await Task.Delay(ConfigDebounce);   // lets a change event from the save above pass ConfigWatcher's debounce
     }
 
