@@ -71,7 +71,7 @@ public class DicomAssociation
     public List<DicomPresentationContext> PresentationContexts { get; } = new();
 }
 
-public abstract class DicomRequest
+public class DicomRequest
 {
     internal DicomRequest(DicomDataset command)
     {
@@ -225,7 +225,7 @@ public abstract class DicomService
             catch (Exception ex)
             {
                 store.OnCStoreRequestException("", ex);
-                response = new DicomCStoreResponse(new DicomCEchoRequest(command), DicomStatus.ProcessingFailure);
+                response = new DicomCStoreResponse(new DicomRequest(command), DicomStatus.ProcessingFailure);
             }
         }
 
