@@ -44,12 +44,25 @@ public class DicomTests(ServiceFixture fx)
         return db.GetCollection<QueueItem>("queue").FindOne(q => q.RunId == study);
     }
 
+    /// <summary>Adds the DICOM device to the running service's config.json, as the tray does</summary>
+    private async Task ConfigureDeviceAsync()
+    {
+        var config = ConfigStore.Load();
+        if (config.Devices.Any(d => d.Id == fx.Dicom.Id)) return;
+        config.Api.DicomIngest = $"http://127.0.0.1:{ServiceFixture.CloudPort}/dicom";
+        config.Devices.Add(fx.Dicom);
+        await Task.Delay(ServiceFixture.ConfigDebounce);
+        ConfigStore.Save(config);
+        await ServiceFixture.Until(() => ServiceFixture.Log().Contains("Started listener for device: Imaging analyzer"));
+    }
+
     private string Uploaded(string study) => Path.Combine(fx.CloudDir, "dicom", study + ".json");
 
     [Fact]
     public async Task StoredStudies_AreSavedQueuedZippedUploadedAndRemoved()
     {
         const string a = "1.2.826.0.1.3680043.10.99.11", b = "1.2.826.0.1.3680043.10.99.12";
+        await ConfigureDeviceAsync();
         Run("echoscu", $"-aec GALVORO_SCP 127.0.0.1 {ServiceFixture.DicomPort}");
 
         Store(Image(a, a + ".1.1", "PAT011", "DOE^JANE"), Image(a, a + ".1.2", "PAT011", "DOE^JANE"), Image(b, b + ".1.1", "PAT012", "ROE^RICHARD"));
@@ -75,6 +88,7 @@ public class DicomTests(ServiceFixture fx)
     {
         const string c = "1.2.826.0.1.3680043.10.99.13";
         var image = Image(c, c + ".1.1", "PAT013", "POE^EDGAR");
+        await ConfigureDeviceAsync();
         fx.Cloud.Stop();
         try
         {

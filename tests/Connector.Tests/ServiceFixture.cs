@@ -29,7 +29,6 @@ public sealed class ServiceFixture : IAsyncLifetime
         Api = new ApiSettings
         {
             FrameIngest = $"http://127.0.0.1:{CloudPort}/frames",
-            DicomIngest = $"http://127.0.0.1:{CloudPort}/dicom",
             KeyCheck = $"http://127.0.0.1:{CloudPort}/auth"
         },
         Devices =
@@ -37,13 +36,15 @@ public sealed class ServiceFixture : IAsyncLifetime
             Network("HL7 analyzer", "key-hl7-000001", "HL7", new NetworkSettings { Port = Hl7Port }),
             Network("Client analyzer", "key-client-000002", "HL7", new NetworkSettings { IpAddress = "127.0.0.1", Port = ClientPort, IsClient = true, Encoding = "no-such-encoding" }),
             Network("ASTM analyzer", "key-astm-000003", "ASTM", new NetworkSettings { Port = AstmPort }),
-            Network("Imaging analyzer", "key-dicom-000004", "DICOM", new NetworkSettings { Port = DicomPort, AeTitle = "GALVORO_SCP" }),
             Network("Analyzer without key", "", "HL7", new NetworkSettings { Port = NoKeyPort }),
             Serial("ASTM serial analyzer", "key-astm-serial-05", "ASTM", AstmPty + "-connector"),
             Serial("HL7 serial analyzer", "key-hl7-serial-006", "HL7", Hl7Pty + "-connector"),
             new DeviceProfile { Name = "Lab printer", ConnectorKey = "key-printer-07", Type = DeviceType.Printer, PrinterName = "Zebra" }
         }
     };
+
+    /// <summary>Added to config.json (with Api.DicomIngest) by the DICOM tests, after the service has started</summary>
+    public DeviceProfile Dicom { get; } = Network("Imaging analyzer", "key-dicom-000004", "DICOM", new NetworkSettings { Port = DicomPort, AeTitle = "GALVORO_SCP" });
 
     public async Task InitializeAsync()
     {
@@ -77,7 +78,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>Starts the cloud stand-in (again)</summary>
     public void Restart()
     {
-        Cloud = new CloudStub(CloudPort, CloudDir, Config.Devices.Select(d => d.ConnectorKey).Where(k => k != ""), ReplyFile);
+        Cloud = new CloudStub(CloudPort, CloudDir, Config.Devices.Append(Dicom).Select(d => d.ConnectorKey).Where(k => k != ""), ReplyFile);
         Cloud.Start();
     }
 

@@ -144,8 +144,9 @@ public class ServiceTests(ServiceFixture fx)
         using var client = new TcpClient("127.0.0.1", ServiceFixture.AstmPort);
         var stream = client.GetStream();
         await stream.WriteAsync(new[] { AstmProtocol.ENQ });
-        await stream.WriteAsync(AstmProtocol.BuildFrame(1, "H|\\^&|||TCP-ASTM\rP|1||P77\r", false));
-        await stream.WriteAsync(AstmProtocol.BuildFrame(2, "R|1|^^^HGB|13.2\rL|1|N\r", true));
+        var records = new[] { "H|\\^&|||TCP-ASTM\r", "P|1||P77\r", "R|1|^^^HGB|13.2\r", "L|1|N\r" };   // one record a frame
+        for (int i = 0; i < records.Length; i++)
+            await stream.WriteAsync(AstmProtocol.BuildFrame(i + 1, records[i], true));
 
         var frame = await FrameContainingAsync("TCP-ASTM");
         Assert.Contains("P|1||P77\\rR|1|^^^HGB|13.2\\rL|1|N\\r", frame);
@@ -153,21 +154,29 @@ public class ServiceTests(ServiceFixture fx)
     }
 
     [Fact]
-    public async Task AstmSerial_AcksTheEnqAndTheMessage()
+    public async Task AstmSerial_AcksEachFrameNaksABadOneAndTakesItAgain()
     {
         using var port = await OpenAstmAnalyzerAsync();
 
         port.Write(new[] { AstmProtocol.ENQ }, 0, 1);
         Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
-        var first = AstmProtocol.BuildFrame(1, "H|\\^&|||XP-100\rO|1|SER001\r", false);
-        port.Write(first, 0, first.Length);
-        await Task.Delay(200);
-        var last = AstmProtocol.BuildFrame(2, "R|1|^^^WBC|7.5\rL|1|N\r", true);
-        port.Write(last, 0, last.Length);
-        Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);
+        var records = new[] { "H|\\^&|||XP-100\r", "O|1|SER001\r", "R|1|^^^WBC|7.5\r", "L|1|N\r" };   // one record a frame
+        for (int i = 0; i < records.Length; i++)
+        {
+            var frame = AstmProtocol.BuildFrame(i + 1, records[i], true);
+            if (i == 1)
+            {
+                var corrupt = (byte[])frame.Clone();
+                corrupt[^3] ^= 0x01;                                           // bad checksum
+                port.Write(corrupt, 0, corrupt.Length);
+                Assert.Equal(AstmProtocol.NAK, ReadSerial(port, 1)[0]);
+            }
+            port.Write(frame, 0, frame.Length);
+            Assert.Equal(AstmProtocol.ACK, ReadSerial(port, 1)[0]);           // the last one after the upload
+        }
         port.Write(new[] { AstmProtocol.EOT }, 0, 1);
 
-        Assert.Contains("O|1|SER001\\rR|1|^^^WBC|7.5\\rL|1|N\\r", await FrameContainingAsync("SER001"));
+        Assert.Contains("H|\\\\^&|||XP-100\\rO|1|SER001\\rR|1|^^^WBC|7.5\\rL|1|N\\r", await FrameContainingAsync("SER001"));
     }
 
     [Fact]

@@ -127,6 +127,7 @@ public class Worker : BackgroundService
             // Update references
             _config = newConfig;
             _uploader?.UpdateConfig(_config);
+            _queueManager?.UpdateConfig(_config);
 
             if (_config.RunListener)
             {

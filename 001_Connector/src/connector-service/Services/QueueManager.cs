@@ -18,7 +18,7 @@ namespace Connector.Service.Services
     public class QueueManager
     {
         private readonly ILogger _logger;
-        private readonly AppConfig _config;
+        private AppConfig _config;
         private readonly HttpClient _httpClient;
         private bool _isRunning;
         private const int CHUNK_SIZE = 5 * 1024 * 1024; // 5MB Chunks
@@ -30,6 +30,8 @@ namespace Connector.Service.Services
             _httpClient = HttpClientFactory.Instance;
             _httpClient.Timeout = TimeSpan.FromMinutes(60); // Long timeout for uploads
         }
+
+        public void UpdateConfig(AppConfig config) => _config = config;
 
         public async Task StartAsync(CancellationToken ct)
         {

@@ -179,6 +179,11 @@ public sealed class SerialListener : IConnectorListener, IDisposable
                 // Process the complete frame
                 await ProcessFrameAsync(completeFrame);
             }
+            else if (_astmLink != null && _assembler.LastAstmFrameValid is bool valid)
+            {
+                // A frame within the message: ACK it (the analyzer sends the next), or NAK it (it sends it again)
+                SendByte(_astmLink.OnFrameReceived(valid));
+            }
         }
         catch (Exception ex)
         {
@@ -186,7 +191,7 @@ public sealed class SerialListener : IConnectorListener, IDisposable
         }
     }
 
-    private async Task ProcessFrameAsync(string frame)
+    private async Task ProcessFrameAsync(string frame, bool framesAcked = false)
     {
         // Call the frame handler
         string? response = null;
@@ -212,7 +217,7 @@ public sealed class SerialListener : IConnectorListener, IDisposable
                 SendBytes(responseBytes);
             }
         }
-        else
+        else if (!framesAcked)
         {
             // No response from handler - send protocol ACK
             SendAcknowledgment(frame);
@@ -353,8 +358,8 @@ public sealed class SerialListener : IConnectorListener, IDisposable
             if (completedFrame != null)
             {
                 _logger?.Information("Frame completed by idle timeout, size: {Size} bytes", completedFrame.Length);
-                // Process asynchronously without awaiting (timer callback)
-                _ = ProcessFrameAsync(completedFrame);
+                // Process asynchronously without awaiting (timer callback); ASTM frames were ACKed as they came
+                _ = ProcessFrameAsync(completedFrame, framesAcked: linkLayer != null);
             }
 
             // Check for ASTM link layer timeout

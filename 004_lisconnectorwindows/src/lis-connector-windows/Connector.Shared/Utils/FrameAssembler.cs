@@ -19,6 +19,11 @@ public sealed class FrameAssembler
     private readonly Encoding _encoding;
     private int _expectedAstmFrameNumber = 1;  // For ASTM frame sequencing
 
+    /// <summary>
+    /// Whether the last ASTM frame that the last AppendData completed was valid (null: none completed)
+    /// </summary>
+    public bool? LastAstmFrameValid { get; private set; }
+
     public FrameAssembler(string protocol, Encoding? encoding = null)
     {
         _protocol = protocol;
@@ -45,6 +50,7 @@ public sealed class FrameAssembler
         {
             _byteBuffer.AddRange(bytes);
             _lastDataTime = DateTime.UtcNow;
+            LastAstmFrameValid = null;
 
             // Check for complete message based on protocol
             if (_protocol.Equals("ASTM", StringComparison.OrdinalIgnoreCase))
@@ -110,10 +116,10 @@ public sealed class FrameAssembler
 
         // Parse and validate frame
         var frame = AstmProtocol.ParseFrame(frameBytes);
+        LastAstmFrameValid = frame != null;
         if (frame == null)
         {
-            // Invalid frame, reset sequence
-            _expectedAstmFrameNumber = 1;
+            // Invalid frame: the sender re-sends it after our NAK, so the sequence stands
             continue;
         }
 
@@ -134,12 +140,12 @@ public sealed class FrameAssembler
         if (frame.IsFinalFrame)
         {
             var completeMessage = _astmMessageBuffer.ToString();
-            _astmMessageBuffer.Clear();
-            _expectedAstmFrameNumber = 1;
 
             // Check if message has L record (complete message)
             if (AstmProtocol.IsMessageComplete(completeMessage))
             {
+                _astmMessageBuffer.Clear();
+                _expectedAstmFrameNumber = 1;
                 return completeMessage;
             }
         }
