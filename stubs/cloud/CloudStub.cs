@@ -1,5 +1,6 @@
 // Stand-in for the GalvoRo cloud API (the real one is not reachable here), on localhost.
-// POST /frames          frame ingest: stores the frame with its device headers; replies with the reply file's text, if there is one
+// POST /frames          frame ingest: stores the frame with its device headers; answers an HL7 query (QRY) with a
+//                       DSR^Q03 built from it (its control id in MSA, its QRD echoed, sender and receiver swapped)
 // GET  /auth            key check: 2xx for a known key
 // POST /dicom/chunk     appends a chunk of a study's zip (X-Study-UID, X-Chunk-Index, X-Total-Size)
 // POST /dicom/commit    checks the assembled size, then keeps the zip with the X-Patient-ID / X-Patient-Name it got
@@ -23,16 +24,14 @@ public sealed class CloudStub
     private readonly HttpListener _listener = new();
     private readonly string _folder;
     private readonly HashSet<string> _keys;
-    private readonly string? _replyFile;
     private readonly ConcurrentDictionary<string, long> _totalSizes = new();
     private int _count;
 
-    public CloudStub(int port, string folder, IEnumerable<string> keys, string? replyFile = null)
+    public CloudStub(int port, string folder, IEnumerable<string> keys)
     {
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _folder = folder;
         _keys = keys.ToHashSet();
-        _replyFile = replyFile;
     }
 
     public void Start()
@@ -83,8 +82,9 @@ public sealed class CloudStub
                     frame[header!] = request.Headers[header];
                 var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}_{Interlocked.Increment(ref _count)}.json";
                 File.WriteAllText(Path.Combine(_folder, "frames", name), JsonSerializer.Serialize(frame, Json));
-                if (_replyFile != null && File.Exists(_replyFile))
-                    await response.OutputStream.WriteAsync(File.ReadAllBytes(_replyFile));
+                var reply = QueryResponse(frame["Frame"]!);
+                if (reply != null)
+                    await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
                 return;
             case "/dicom/chunk":
                 _totalSizes[study] = long.Parse(request.Headers["X-Total-Size"] ?? "0");
@@ -108,5 +108,16 @@ public sealed class CloudStub
                 response.StatusCode = 404;
                 return;
         }
+    }
+
+    private static string? QueryResponse(string hl7)
+    {
+        var segments = hl7.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        var msh = segments.FirstOrDefault(s => s.StartsWith("MSH|"))?.Split('|');
+        if (msh == null || msh.Length < 12 || !msh[8].StartsWith("QRY"))
+            return null;
+        var qrd = segments.FirstOrDefault(s => s.StartsWith("QRD|"));
+        return $"MSH|{msh[1]}|{msh[4]}|{msh[5]}|{msh[2]}|{msh[3]}|{DateTime.UtcNow:yyyyMMddHHmmss}||DSR^Q03|{msh[9]}R|P|{msh[11]}\r" +
+               $"MSA|AA|{msh[9]}\r" + (qrd == null ? "" : qrd + "\r");
     }
 }

@@ -79,8 +79,8 @@ public class DicomTests(ServiceFixture fx)
         Assert.Contains("\"PatientID\":\"PAT012\"", File.ReadAllText(Uploaded(b)));
         using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.ChangeExtension(Uploaded(a), ".zip")))
             Assert.Equal(new[] { a + ".1.1.dcm", a + ".1.2.dcm" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+        await ServiceFixture.Until(() => Row(a)!.Status == QueueItemStatus.Synced && Row(b)!.Status == QueueItemStatus.Synced);   // set after the commit
         Assert.False(Directory.Exists(Path.Combine(received, a)));
-        Assert.Equal(QueueItemStatus.Synced, Row(b)!.Status);
     }
 
     [Fact]
@@ -103,7 +103,6 @@ public class DicomTests(ServiceFixture fx)
         Assert.False(File.Exists(Uploaded(c)));
 
         Store(image);
-        await ServiceFixture.Until(() => File.Exists(Uploaded(c)), 60);
-        Assert.Equal(QueueItemStatus.Synced, Row(c)!.Status);
+        await ServiceFixture.Until(() => File.Exists(Uploaded(c)) && Row(c)!.Status == QueueItemStatus.Synced, 60);
     }
 }

@@ -16,7 +16,6 @@ public sealed class ServiceFixture : IAsyncLifetime
     public const int CloudPort = 15080, Hl7Port = 15055, ClientPort = 15056, NoKeyPort = 15057, AstmPort = 15058, DicomPort = 15112;
     public const string AstmPty = "/tmp/galvoro-test-astm", Hl7Pty = "/tmp/galvoro-test-hl7";
     public readonly string CloudDir = Path.Combine(Path.GetTempPath(), "galvoro-test-cloud");
-    public string ReplyFile => Path.Combine(CloudDir, "reply.hl7");
     public string FramesDir => Path.Combine(CloudDir, "frames");
 
     private readonly List<Process> _socat = new();
@@ -78,7 +77,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>Starts the cloud stand-in (again)</summary>
     public void Restart()
     {
-        Cloud = new CloudStub(CloudPort, CloudDir, Config.Devices.Append(Dicom).Select(d => d.ConnectorKey).Where(k => k != ""), ReplyFile);
+        Cloud = new CloudStub(CloudPort, CloudDir, Config.Devices.Append(Dicom).Select(d => d.ConnectorKey).Where(k => k != ""));
         Cloud.Start();
     }
 

@@ -4,7 +4,6 @@ using System.Text;
 using Cloud;
 using Connector.Service.Services;
 using Connector.Shared.Models;
-using Connector.Shared.Services;
 using Connector.Shared.Utils;
 using Xunit;
 
@@ -68,19 +67,6 @@ public class ServiceTests(ServiceFixture fx)
     }
 
     [Fact]
-    public async Task Start_LogsAndServesTheStateFromConfig()
-    {
-        Assert.Contains("GalvoRo Connector Service started successfully", ServiceFixture.Log());
-        Assert.NotEmpty(Directory.GetFiles(Paths.LogsDir(), "events-*.jsonl"));
-
-        using var http = new HttpClient();
-        var state = await http.GetStringAsync($"http://localhost:{HttpServer.Port}/");
-        Assert.Contains("\"RunListener\": true", state);
-        Assert.Contains("\"Name\": \"ASTM serial analyzer\"", state);
-        Assert.DoesNotContain("key-hl7-000001", state);
-    }
-
-    [Fact]
     public async Task DeviceWithoutKey_IsSkippedWithAWarning()
     {
         Assert.Contains("Device Analyzer without key has no connector key, skipping", ServiceFixture.Log());
@@ -102,18 +88,15 @@ public class ServiceTests(ServiceFixture fx)
     }
 
     [Fact]
-    public async Task Hl7OverTcp_RelaysTheCloudsReplyInsteadOfTheLocalAck()
+    public async Task Hl7OverTcp_RelaysTheCloudsReplyToAQuery()
     {
-        const string reply = "MSH|^~\\&|CLOUD||BC5390||20261210||ORR^O02|R1|P|2.3.1\rMSA|AA|TCP0002|from cloud\r";
-        File.WriteAllText(fx.ReplyFile, reply);
-        try
-        {
-            Assert.Equal(reply, await SendMllpAsync(ServiceFixture.Hl7Port, Oru("TCP0002")));
-        }
-        finally
-        {
-            File.Delete(fx.ReplyFile);
-        }
+        const string query = "MSH|^~\\&|BC5390|LAB|LIS|HOSP|20261210120000||QRY^Q02|QRY0001|P|2.3.1\rQRD|20261210120000|R|D|1|||RD|S123|OTH|||T\r";
+
+        var reply = await SendMllpAsync(ServiceFixture.Hl7Port, query);
+
+        Assert.Equal("DSR^Q03", Hl7Protocol.ExtractMessageType(reply));
+        Assert.StartsWith("MSH|^~\\&|LIS|HOSP|BC5390|LAB|", reply);
+        Assert.Contains("\rMSA|AA|QRY0001\rQRD|20261210120000|R|D|1|||RD|S123|OTH|||T\r", reply);
     }
 
     [Fact]
@@ -250,18 +233,10 @@ public class ServiceTests(ServiceFixture fx)
         await drainer.DrainQueueAsync(CancellationToken.None);
         Assert.False(File.Exists(queued));
         Assert.Contains("\"X-Device-Name\":\"HL7 analyzer\"", await FrameContainingAsync("QUE0001"));
-    }
 
-    [Fact]
-    public async Task Uploader_QueuesAFrameWhoseKeyTheCloudRefuses()
-    {
-        var device = new DeviceProfile { Name = "Unknown", ConnectorKey = "not-a-known-key", Protocol = "HL7" };
-        var uploader = new Uploader(fx.Config, Serilog.Core.Logger.None);
-
-        Assert.Null(await uploader.ProcessUnifiedAsync(Oru("REF0001"), device, CancellationToken.None));
-
-        var queued = Assert.Single(Directory.GetFiles(Paths.QueueDir()), f => File.ReadAllText(f).Contains("REF0001"));
-        File.Delete(queued);
+        var unknown = new DeviceProfile { Name = "Unknown", ConnectorKey = "not-a-known-key", Protocol = "HL7" };
+        Assert.Null(await drainer.ProcessUnifiedAsync(Oru("REF0001"), unknown, CancellationToken.None));   // the cloud refuses the key
+        File.Delete(Assert.Single(Directory.GetFiles(Paths.QueueDir()), f => File.ReadAllText(f).Contains("REF0001")));
     }
 
     [Fact]

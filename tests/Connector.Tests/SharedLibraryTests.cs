@@ -62,7 +62,7 @@ public class SharedLibraryTests
         Assert.Equal(1, frame!.FrameNumber);
         Assert.False(frame.IsFinalFrame);
         Assert.Equal("H|\\^&|||XP-100", frame.Data);
-        Assert.Equal(AstmProtocol.CalculateChecksum(bytes[1..^4]), frame.Checksum);
+        Assert.Equal("C6", frame.Checksum);                              // ('1' + "H|\\^&|||XP-100" + ETB) = 1222, mod 256 = 0xC6
         Assert.True(AstmProtocol.ParseFrame(AstmProtocol.BuildFrame(7, "L|1|N", true))!.IsFinalFrame);
     }
 
@@ -209,7 +209,15 @@ public class BaseDirTests
         Assert.Contains("No analyzers configured to listen.", Log());
         Assert.NotEmpty(Directory.GetFiles(Paths.LogsDir(), "events-*.jsonl"));
         using var http = new HttpClient();
-        Assert.Contains("\"Devices\": []", await http.GetStringAsync($"http://localhost:{Connector.Shared.Services.HttpServer.Port}/"));
+        var url = $"http://localhost:{Connector.Shared.Services.HttpServer.Port}/";
+        Assert.Contains("\"Devices\": []", await http.GetStringAsync(url));
+        var config = ConfigStore.Load();
+        config.Devices.Add(new DeviceProfile { Name = "Lab printer", ConnectorKey = "key-printer-000001", Type = DeviceType.Printer });
+        ConfigStore.Save(config);
+        var state = await http.GetStringAsync(url);                     // read from config.json on each request
+        Assert.Contains("\"RunListener\": true", state);
+        Assert.Contains("\"Name\": \"Lab printer\"", state);
+        Assert.DoesNotContain("key-printer-000001", state);
 
         System.Diagnostics.Process.Start("kill", $"-INT {service.Id}")!.WaitForExit();
         Assert.True(service.WaitForExit(15000));

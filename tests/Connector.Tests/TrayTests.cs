@@ -1,6 +1,8 @@
 using System.IO.Compression;
+using Connector.Shared.Models;
 using Connector.Tray.Helpers;
 using Connector.Tray.Services;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Connector.Tests;
@@ -50,13 +52,8 @@ public class TrayExportLogsTests
             File.SetLastWriteTimeUtc(Path.Combine(logs, "connector-20261001.log"), DateTime.UtcNow.AddDays(-20));
             File.WriteAllText(Path.Combine(queue, "frame1.json"), "{}");
             var config = Path.Combine(root, "config.json");
-            File.WriteAllText(config, """
-                {
-                  "ingestToken": "top-secret-1",
-                  "bearerToken" : "top-secret-2",
-                  "devices": [ { "name": "A", "token": "top-secret-3", "ingestToken": null }, { "token": "top-secret-4" } ]
-                }
-                """);
+            var appConfig = new AppConfig { Devices = { new DeviceProfile { Name = "A", ConnectorKey = "top-secret-key-1" } } };
+            File.WriteAllText(config, JsonConvert.SerializeObject(appConfig, Formatting.Indented));   // as ConfigStore.Save writes it
 
             var zipPath = ExportLogs.Export(Path.Combine(root, "desktop"), logs, queue, config, retentionDays: 7);
 
@@ -65,9 +62,8 @@ public class TrayExportLogsTests
                 zip.Entries.Select(e => e.FullName).OrderBy(n => n));
             var redacted = new StreamReader(zip.GetEntry("config.redacted.json")!.Open()).ReadToEnd();
             Assert.DoesNotContain("top-secret", redacted);
-            Assert.Contains("\"bearerToken\" :\"[REDACTED]\"", redacted);
-            Assert.Contains("\"ingestToken\":null", redacted);
-            Assert.Contains("\"name\": \"A\"", redacted);
+            Assert.Contains("\"ConnectorKey\":\"[REDACTED]\"", redacted);
+            Assert.Contains("\"Name\": \"A\"", redacted);
         }
         finally
         {

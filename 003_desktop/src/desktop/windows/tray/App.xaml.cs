@@ -96,7 +96,7 @@ namespace Connector.Tray
                     IconSource = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/icon.ico")),
                     ToolTipText = "GalvoRo Connector"
                 };
-                _trayIcon.ForceCreate();
+                _trayIcon.ForceCreate(false);
                 Log($"Tray icon created");
 
                 // Create context menu

@@ -108,6 +108,7 @@ namespace Connector.Tray.Helpers
             // Top-level tokens: ingestToken, bearerToken
             result = RedactJsonProperty(result, "ingestToken", "[REDACTED]");
             result = RedactJsonProperty(result, "bearerToken", "[REDACTED]");
+            result = RedactJsonProperty(result, "ConnectorKey", "[REDACTED]");
 
             // Nested device tokens: devices[].token and devices[].ingestToken
             result = RedactDeviceTokens(result);
