@@ -32,7 +32,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         },
         Devices =
         {
-            Network("HL7 analyzer", "key-hl7-000001", "HL7", new NetworkSettings { Port = Hl7Port }),
+            Network("HL7 analyzer", "key-hl7-000001", "HL7", new NetworkSettings { Port = Hl7Port, Encoding = "ISO-8859-1" }),
             Network("Client analyzer", "key-client-000002", "HL7", new NetworkSettings { IpAddress = "127.0.0.1", Port = ClientPort, IsClient = true, Encoding = "no-such-encoding" }),
             Network("ASTM analyzer", "key-astm-000003", "ASTM", new NetworkSettings { Port = AstmPort }),
             Network("Analyzer without key", "", "HL7", new NetworkSettings { Port = NoKeyPort }),

@@ -15,12 +15,12 @@ public class ServiceTests(ServiceFixture fx)
     private static string Oru(string id, string patient = "DOE^JOHN") =>
         $"MSH|^~\\&|BC5390|LAB|LIS||20261210120000||ORU^R01|{id}|P|2.3.1\rPID|1||P123||{patient}\rOBX|1|NM|WBC||7.5|10^9/L\r";
 
-    private static async Task<string> SendMllpAsync(NetworkStream stream, string message)
+    private static async Task<string> SendMllpAsync(NetworkStream stream, string message, Encoding? encoding = null, int seconds = 10)
     {
-        await stream.WriteAsync(Hl7Protocol.BuildMessage(message));
+        await stream.WriteAsync(Hl7Protocol.BuildMessage(message, encoding));
         var received = new List<byte>();
         var buffer = new byte[4096];
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         while (received.Count < 2 || received[^2] != Hl7Protocol.FS)
         {
             int n = await stream.ReadAsync(buffer, timeout.Token);
@@ -31,10 +31,10 @@ public class ServiceTests(ServiceFixture fx)
         return Encoding.UTF8.GetString(received.ToArray()[1..^2]);
     }
 
-    private async Task<string> SendMllpAsync(int port, string message)
+    private async Task<string> SendMllpAsync(int port, string message, Encoding? encoding = null, int seconds = 10)
     {
         using var client = new TcpClient("127.0.0.1", port);
-        return await SendMllpAsync(client.GetStream(), message);
+        return await SendMllpAsync(client.GetStream(), message, encoding, seconds);
     }
 
     private async Task<string> FrameContainingAsync(string text)
@@ -76,12 +76,13 @@ public class ServiceTests(ServiceFixture fx)
     [Fact]
     public async Task Hl7OverTcp_UploadsTheFrameAndAcksLocally()
     {
-        var ack = await SendMllpAsync(ServiceFixture.Hl7Port, Oru("TCP0001"));
+        var ack = await SendMllpAsync(ServiceFixture.Hl7Port, Oru("TCP0001", "Müller^Jörg"), Encoding.Latin1);   // the device's encoding
 
         Assert.Equal("ACK^R01", Hl7Protocol.ExtractMessageType(ack));
         Assert.Contains("\rMSA|AA|TCP0001|Message accepted|", ack);
         Assert.StartsWith("MSH|^~\\&|GalvoRo||BC5390|", ack);
         var frame = await FrameContainingAsync("TCP0001");
+        Assert.Contains("Müller^Jörg", frame);
         Assert.Contains("\"X-Device-Name\":\"HL7 analyzer\"", frame);
         Assert.Contains("\"X-Protocol\":\"HL7\"", frame);
         Assert.Contains($"\"X-Device-Id\":\"{fx.Config.Devices[0].Id}\"", frame);
@@ -216,9 +217,14 @@ public class ServiceTests(ServiceFixture fx)
         try
         {
             ack = await SendMllpAsync(ServiceFixture.Hl7Port, Oru("QUE0001"));
+            Directory.Move(Paths.QueueDir(), Paths.QueueDir() + ".held");
+            File.WriteAllText(Paths.QueueDir(), "");                                        // the frame can't be queued either
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SendMllpAsync(ServiceFixture.Hl7Port, Oru("NOQ0001"), seconds: 3));   // no ACK: it is sent again
         }
         finally
         {
+            if (File.Exists(Paths.QueueDir())) File.Delete(Paths.QueueDir());
+            if (Directory.Exists(Paths.QueueDir() + ".held")) Directory.Move(Paths.QueueDir() + ".held", Paths.QueueDir());
             fx.Restart();
         }
         Assert.Contains("\rMSA|AA|QUE0001|", ack);                                       // the analyzer still gets its ACK
@@ -243,15 +249,22 @@ public class ServiceTests(ServiceFixture fx)
     public async Task ConfigReload_StopsAndRestartsTheListeners()
     {
         var config = ConfigStore.Load();
+        var analyzer = new TcpListener(System.Net.IPAddress.Loopback, ServiceFixture.ClientPort);
+        analyzer.Start();
         try
         {
+            using var accept = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var connector = await analyzer.AcceptTcpClientAsync(accept.Token);   // a client-mode connection
             config.RunListener = false;
             ConfigStore.Save(config);
             await ServiceFixture.Until(() => !Accepts(ServiceFixture.Hl7Port));
+            using var closed = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            Assert.Equal(0, await connector.GetStream().ReadAsync(new byte[1], closed.Token));   // closed by the connector too
             await Task.Delay(ServiceFixture.ConfigDebounce);
         }
         finally
         {
+            analyzer.Stop();
             config.RunListener = true;
             ConfigStore.Save(config);
         }

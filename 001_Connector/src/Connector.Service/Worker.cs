@@ -239,7 +239,7 @@ public class Worker : BackgroundService
         catch (Exception ex)
         {
             _logger.Error(ex, "Error processing received frame from {Device}", device.Name);
-            return null;
+            throw;   // the listener sends no ACK, so the analyzer sends the frame again
         }
     }
 

@@ -170,10 +170,13 @@ public class RalvaZoDicomService : DicomService, IDicomCStoreProvider, IDicomCEc
         var patientId = ds.GetSingleValueOrDefault(DicomTag.PatientID, string.Empty);
         var patientName = ds.GetSingleValueOrDefault(DicomTag.PatientName, string.Empty);
 
-        var folder = System.IO.Path.Combine(Paths.AppData, "Received", studyUid);
-        System.IO.Directory.CreateDirectory(folder);
+        var received = System.IO.Path.GetFullPath(System.IO.Path.Combine(Paths.AppData, "Received"));
+        var folder = System.IO.Path.GetFullPath(System.IO.Path.Combine(received, studyUid));
+        var filename = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, $"{sopUid}.dcm"));
+        if (System.IO.Path.GetDirectoryName(folder) != received || System.IO.Path.GetDirectoryName(filename) != folder)
+            throw new InvalidOperationException($"Study {studyUid} / SOP {sopUid} is not a folder and file in Received");
 
-        var filename = System.IO.Path.Combine(folder, $"{sopUid}.dcm");
+        System.IO.Directory.CreateDirectory(folder);
         file.Save(filename);
 
         DicomScpListener.StaticLogger?.Information("Stored DICOM File: {Filename} (Study: {Study})", System.IO.Path.GetFileName(filename), studyUid);

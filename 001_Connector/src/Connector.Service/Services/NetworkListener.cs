@@ -102,6 +102,7 @@ public sealed class NetworkListener : IConnectorListener
                 await client.ConnectAsync(settings.IpAddress, settings.Port);
                 
                 _logger?.Information("Connected to analyzer at {Ip}:{Port}", settings.IpAddress, settings.Port);
+                lock (_clients) { _clients.Add(client); }
                 
                 // Resolve encoding
                 Encoding encoding;
@@ -134,6 +135,10 @@ public sealed class NetworkListener : IConnectorListener
 
     private async Task AcceptClientsAsync()
     {
+        Encoding encoding;
+        try { encoding = Encoding.GetEncoding(_profile!.Network.Encoding); }
+        catch { _logger?.Warning("Invalid encoding '{Enc}', falling back to UTF-8", _profile!.Network.Encoding); encoding = Encoding.UTF8; }
+
         while (_isRunning && _server != null)
         {
             try
@@ -143,7 +148,7 @@ public sealed class NetworkListener : IConnectorListener
                 
                 lock (_clients) { _clients.Add(client); }
 
-                _ = HandleClientAsync(client, Encoding.UTF8); 
+                _ = HandleClientAsync(client, encoding);
             }
             catch (ObjectDisposedException)
             {
@@ -197,6 +202,7 @@ public sealed class NetworkListener : IConnectorListener
                             catch (Exception ex)
                             {
                                 _logger?.Error(ex, "Error processing frame via handler");
+                                continue;   // no ACK: the analyzer sends the message again
                             }
                         }
 

@@ -204,6 +204,7 @@ public sealed class SerialListener : IConnectorListener, IDisposable
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Error processing frame via handler");
+                return;   // no ACK: the analyzer sends the message again
             }
         }
 

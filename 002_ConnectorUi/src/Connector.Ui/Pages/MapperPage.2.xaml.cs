@@ -16,7 +16,7 @@ namespace Connector.Ui.Pages
             InitializeComponent();
         }
 
-        private void MapperPage_OnLoaded(object? sender, EventArgs e)
+        private void OnMapperPageLoaded(object? sender, EventArgs e)
         {
             if (BindingContext is MapperViewModel viewModel)
             {
@@ -27,7 +27,7 @@ namespace Connector.Ui.Pages
         private void InitializeComponent()
         {
             Title = "User mappings";
-            Loaded += MapperPage_OnLoaded;
+            Loaded += OnMapperPageLoaded;
             SetValue(ControlTemplateProperty, FindResource("StatusBarPageTemplate"));
 
             var rootGrid = new Grid();

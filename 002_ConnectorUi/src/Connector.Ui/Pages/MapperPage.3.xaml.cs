@@ -14,7 +14,7 @@ public partial class MapperPage : ContentPage
     {
         base.OnAppearing();
     }
-    private async void OnGatewayUserTapped(object sender, TappedEventArgs e)
+    private async void OnGatewayUserCardTapped(object sender, TappedEventArgs e)
     {
         if (sender is not BindableObject element)
             return;
@@ -48,7 +48,7 @@ public partial class MapperPage : ContentPage
         }
     }
 
-    private void OnGatewayUserDragStarting(object sender, DragStartingEventArgs e)
+    private void OnGatewayUserCardDragStarting(object sender, DragStartingEventArgs e)
     {
         if (sender is not BindableObject element)
             return;
@@ -64,10 +64,10 @@ public partial class MapperPage : ContentPage
         return new DataTemplate(() =>
         {
             var dragGesture = new DragGestureRecognizer { CanDrag = true };
-            dragGesture.DragStarting += OnGatewayUserDragStarting;
+            dragGesture.DragStarting += OnGatewayUserCardDragStarting;
 
             var tapGesture = new TapGestureRecognizer();
-            tapGesture.Tapped += OnGatewayUserTapped;
+            tapGesture.Tapped += OnGatewayUserCardTapped;
 
             var displayNameLabel = new Label
             {
@@ -94,7 +94,7 @@ public partial class MapperPage : ContentPage
             {
                 Text = "Tap to select or drag to map",
                 FontSize = 10,
-                TextColor = FindResource("Slate400") as Color,
+                TextColor = TryFindResource("Slate400") as Color,
                 HorizontalOptions = LayoutOptions.Center
             };
 
@@ -106,7 +106,7 @@ public partial class MapperPage : ContentPage
 
             var border = new Border
             {
-                Style = FindResource("UserCardStyle") as Style,
+                Style = TryFindResource("UserCardStyle") as Style,
                 Content = stack
             };
             border.GestureRecognizers.Add(dragGesture);
@@ -118,7 +118,7 @@ public partial class MapperPage : ContentPage
         });
     }
 
-    private object? FindResource(string key)
+    private object? TryFindResource(string key)
     {
         if (Resources.TryGetValue(key, out var value))
             return value;

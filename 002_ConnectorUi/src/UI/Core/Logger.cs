@@ -132,7 +132,7 @@ namespace Connector.UI.Core
                     SmtpPort = (int)cs.Port,
                     EnableSsl = cs.EnableSsl,
                     UseSystemNetMailSettings = cs.UseAd,
-                    SmtpAuthentication = SmtpAuthenticationMode.None,
+                    SmtpAuthentication = string.IsNullOrEmpty(cs.Username) ? SmtpAuthenticationMode.None : SmtpAuthenticationMode.Basic,
                     SmtpUserName = NLog.Layouts.Layout.FromString(cs.Username),
                     SmtpPassword = NLog.Layouts.Layout.FromString(cs.Password),
                     From = NLog.Layouts.Layout.FromString(cs.Username)
@@ -187,7 +187,7 @@ namespace Connector.UI.Core
                 mailTarget.SmtpPort = (int)cs.Port;
                 mailTarget.EnableSsl = cs.EnableSsl;
                 mailTarget.UseSystemNetMailSettings = cs.UseAd;
-                mailTarget.SmtpAuthentication = SmtpAuthenticationMode.None;
+                mailTarget.SmtpAuthentication = string.IsNullOrEmpty(cs.Username) ? SmtpAuthenticationMode.None : SmtpAuthenticationMode.Basic;
                 if (cs.Username != null)
                 {
                     mailTarget.From = NLog.Layouts.Layout.FromString(cs.Username);
@@ -262,7 +262,7 @@ namespace Connector.UI.Core
                     SmtpPort = (int)cs.Port,
                     EnableSsl = cs.EnableSsl,
                     UseSystemNetMailSettings = cs.UseAd,
-                    SmtpAuthentication = SmtpAuthenticationMode.None,
+                    SmtpAuthentication = string.IsNullOrEmpty(cs.Username) ? SmtpAuthenticationMode.None : SmtpAuthenticationMode.Basic,
                     SmtpUserName = NLog.Layouts.Layout.FromString(cs.Username),
                     SmtpPassword = NLog.Layouts.Layout.FromString(cs.Password),
                     From = NLog.Layouts.Layout.FromString(cs.Username)
@@ -337,7 +337,7 @@ namespace Connector.UI.Core
                 mailTarget.SmtpPort = (int)cs.Port;
                 mailTarget.EnableSsl = cs.EnableSsl;
                 mailTarget.UseSystemNetMailSettings = cs.UseAd;
-                mailTarget.SmtpAuthentication = SmtpAuthenticationMode.None;
+                mailTarget.SmtpAuthentication = string.IsNullOrEmpty(cs.Username) ? SmtpAuthenticationMode.None : SmtpAuthenticationMode.Basic;
                 if (cs.Username != null)
                 {
                     mailTarget.From = NLog.Layouts.Layout.FromString(cs.Username);

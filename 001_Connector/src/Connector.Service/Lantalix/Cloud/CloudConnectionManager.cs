@@ -223,7 +223,9 @@ internal sealed partial class CloudConnectionManager(
                 var cachedConnection = await dbContext.Connections.FirstOrDefaultAsync(c => c.Id == connection.Id, cancellationToken);
                 if (cachedConnection == null)
                 {
-                    logger.LogError("Connection with id {connectionId} not found", connection.Id);
+                    // Credentials from configuration: the registration id is kept in their options
+                    hmacOptions.Value.ConnectorRegistrationId = response.ConnectorRegistrationId;
+                    logger.LogWarning("Connector registration created with id {connectorRegistrationId}; set it as ConnectorRegistrationId in the configuration", response.ConnectorRegistrationId);
                     return;
                 }
                 cachedConnection.ConnectorRegistrationId = response.ConnectorRegistrationId;

@@ -91,7 +91,7 @@ internal sealed class CloudRequestDispatcher
 
     private Task HandleSignalRRequest(Func<System.Threading.CancellationToken, Task> processMethod, string methodName)
     {
-        return Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
             try
@@ -115,6 +115,7 @@ internal sealed class CloudRequestDispatcher
                 cts?.Dispose();
             }
         });
+        return Task.CompletedTask;   // the hub client goes on to the next request while this one runs
     }
 
     private async Task<LantalixUser> MapUserAsync(string userId, System.Threading.CancellationToken cancellationToken = default)

@@ -49,7 +49,7 @@ namespace Connector.UI.Core
                     if (!response.IsSuccessStatusCode)
                     {
                         string strFault = response.Content.ReadAsStringAsync().Result;
-                        return TryGetJiraError(strFault);
+                        return TryGetJiraError(strFault) ?? $"{(int)response.StatusCode} {strFault}";
                     }
                     return null;
                 }
@@ -86,7 +86,7 @@ namespace Connector.UI.Core
                     if (!response.IsSuccessStatusCode)
                     {
                         string strFault = response.Content.ReadAsStringAsync().Result;
-                        return TryGetJiraError(strFault);
+                        return TryGetJiraError(strFault) ?? $"{(int)response.StatusCode} {strFault}";
                     }
                     return null;
                 }

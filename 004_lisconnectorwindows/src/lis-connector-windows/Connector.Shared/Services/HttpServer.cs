@@ -61,7 +61,8 @@ public sealed class HttpServer
             }
             catch (Exception)
             {
-                context.Response.StatusCode = 500;
+                try { context.Response.StatusCode = 500; }
+                catch (Exception) { }  // headers already sent, or the client gone
             }
             finally
             {

@@ -216,7 +216,7 @@ public sealed class FrameAssembler
                 _byteBuffer.RemoveRange(0, messageLength);
 
                 // Parse and extract HL7 content
-                var hl7Message = Hl7Protocol.ParseMessage(message);
+                var hl7Message = Hl7Protocol.ParseMessage(message, _encoding);
                 if (hl7Message != null)
                 {
                     return hl7Message.RawContent;

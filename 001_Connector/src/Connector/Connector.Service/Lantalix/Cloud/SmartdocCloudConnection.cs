@@ -830,7 +830,7 @@ internal sealed class SmartdocCloudConnection
     
     private Task HandleSignalRRequest(Func<CancellationToken, Task> processMethod, string methodName)
     {
-        return Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
 
@@ -859,6 +859,7 @@ internal sealed class SmartdocCloudConnection
                 timeoutCts?.Dispose();
             }
         });
+        return Task.CompletedTask;   // the hub client goes on to the next request while this one runs
     }
 
     internal Task ReStartAsync(CancellationToken cancellationToken = default)
@@ -924,6 +925,7 @@ internal sealed class SmartdocCloudConnection
             {
                 _logger.LogError(e, "SignalR connection failed to start.");
                 await DisposeConnectionAsync();
+                await InitConnectionAsync(cancellationToken);
             }
         } while (await timer.WaitForNextTickAsync(cancellationToken));
     }
@@ -1012,7 +1014,10 @@ internal sealed class SmartdocCloudConnection
 
             if (connectionToUpdate == null)
             {
-                _logger.LogError("Connection with id {connectionId} not found", connection.Id);
+                // Credentials from configuration: the registration id is kept in their options
+                _hmacConfigOptions.Value.ConnectorRegistrationId = response.ConnectorRegistrationId;
+                _logger.LogWarning("Connector registration created with id {connectorRegistrationId}; set it as ConnectorRegistrationId in the configuration",
+                    response.ConnectorRegistrationId);
                 return;
             }
 
