@@ -39,7 +39,7 @@ public class DicomScpListener : IConnectorListener
         try
         {
             // Create DICOM Server
-            _server = DicomServer.Create<RalvaZoDicomService>(port);
+            _server = DicomServer.Create<GalvoRoDicomService>(port);
             
             _logger?.Information("DICOM SCP Listener started on port {Port}, AE Title: {AeTitle}", port, profile.Network.AeTitle);
         }
@@ -63,9 +63,9 @@ public class DicomScpListener : IConnectorListener
     }
 }
 
-public class RalvaZoDicomService : DicomService, IDicomCStoreProvider, IDicomCEchoProvider
+public class GalvoRoDicomService : DicomService, IDicomCStoreProvider, IDicomCEchoProvider
 {
-    public RalvaZoDicomService(INetworkStream stream, System.Text.Encoding fallbackEncoding, Dicom.Log.Logger log)
+    public GalvoRoDicomService(INetworkStream stream, System.Text.Encoding fallbackEncoding, Dicom.Log.Logger log)
         : base(stream, fallbackEncoding, log)
     {
     }

@@ -96,7 +96,7 @@ namespace Connector.Tray.ViewModels
         public int _networkPort = 5055;
 
         [ObservableProperty]
-        public string _aeTitle = "RALVAZO_SCP";
+        public string _aeTitle = "GALVORO_SCP";
 
         // Printer Properties
         public ObservableCollection<string> AvailablePrinters { get; } = new();
