@@ -118,7 +118,7 @@ namespace Connector.Service.Services
                 ZipFile.CreateFromDirectory(item.FilePath, zipPath);
                 
                 var zipInfo = new FileInfo(zipPath);
-                _logger.Information("Zap created: {Size} MB", (zipInfo.Length / 1024.0 / 1024.0).ToString("F2"));
+                _logger.Information("Zip created: {Size} MB", (zipInfo.Length / 1024.0 / 1024.0).ToString("F2"));
 
                 // 2. Upload Chunked
                 bool success = await UploadChunkedAsync(zipPath, item.RunId, item.PayloadJson, ct);
