@@ -148,20 +148,20 @@ public sealed class SerialListener : IConnectorListener, IDisposable
                 var controlChar = buffer[0];
                 switch (controlChar)
                 {
-                    case 0x05: // ENQ
+                    case AstmProtocol.ENQ:
                         _logger?.Information("Received ENQ from analyzer, sending ACK");
                         var response = _astmLink.OnEnqReceived(true);
                         SendByte(response);
                         return;
-                    case 0x04: // EOT
+                    case AstmProtocol.EOT:
                         _logger?.Information("Received EOT from analyzer, transmission complete");
                         _astmLink.OnEotReceived();
                         return;
-                    case 0x06: // ACK
+                    case AstmProtocol.ACK:
                         _logger?.Debug("Received ACK from analyzer");
                         _astmLink.OnAckReceived();
                         return;
-                    case 0x15: // NAK
+                    case AstmProtocol.NAK:
                         _logger?.Warning("Received NAK from analyzer");
                         _astmLink.OnNakReceived();
                         return;
@@ -232,7 +232,7 @@ public sealed class SerialListener : IConnectorListener, IDisposable
             if (_protocol.Equals("ASTM", StringComparison.OrdinalIgnoreCase))
             {
                 _logger?.Information("Sending ASTM ACK to analyzer");
-                SendByte(0x06); // ACK
+                SendByte(AstmProtocol.ACK);
             }
             else if (_protocol.Equals("HL7", StringComparison.OrdinalIgnoreCase))
             {
