@@ -24,7 +24,7 @@ public sealed class NetworkListener : IConnectorListener
 
     public void Start(DeviceProfile profile, AppConfig config, ILogger log)
     {
-        var s = profile.Network;
+        var settings = profile.Network;
         var protocol = profile.Protocol;
 
         lock (_lock)
@@ -36,7 +36,7 @@ public sealed class NetworkListener : IConnectorListener
             _uploader = new Uploader(config, log);
             
             _logger.Information("Starting NetworkListener on {Ip}:{Port}, protocol: {Protocol}, mode: {Mode}", 
-                s.IpAddress, s.Port, protocol, s.IsClient ? "CLIENT" : "SERVER");
+                settings.IpAddress, settings.Port, protocol, settings.IsClient ? "CLIENT" : "SERVER");
 
             Stop(); // Clean up previous
 
@@ -44,15 +44,15 @@ public sealed class NetworkListener : IConnectorListener
             {
                 _isRunning = true;
                 
-                if (s.IsClient)
+                if (settings.IsClient)
                 {
                     // CLIENT MODE (Connector initiates connection)
-                    _ = StartClientAsync(s);
+                    _ = StartClientAsync(settings);
                 }
                 else
                 {
                     // SERVER MODE (Analyzer initiates connection)
-                    StartServer(s);
+                    StartServer(settings);
                 }
             }
             catch (Exception ex)
@@ -170,7 +170,7 @@ public sealed class NetworkListener : IConnectorListener
             var stream = client.GetStream();
             var buffer = new byte[4096];
             
-            var frameAssembler = new Shared.Utils.FrameAssembler(_protocol, encoding);
+            var frameAssembler = new FrameAssembler(_protocol, encoding);
 
             try
             {
@@ -223,7 +223,6 @@ public sealed class NetworkListener : IConnectorListener
                                  SendAcknowledgment(stream, frame, encoding);
                              }
                         }
-                        response = null; // Clear memory immediately
                     }
                 }
             }

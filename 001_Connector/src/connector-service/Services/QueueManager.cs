@@ -173,7 +173,6 @@ namespace Connector.Service.Services
             using (var fs = File.OpenRead(filePath))
             {
                 long totalBytes = fs.Length;
-                long uploadedBytes = 0;
                 byte[] buffer = new byte[CHUNK_SIZE];
                 int chunkIndex = 0;
 
@@ -198,7 +197,6 @@ namespace Connector.Service.Services
                         return false;
                     }
 
-                    uploadedBytes += bytesRead;
                     chunkIndex++;
                 }
             }
@@ -240,7 +238,7 @@ namespace Connector.Service.Services
             {
                 try 
                 {
-                    dynamic json = Newtonsoft.Json.JsonConvert.DeserializeObject(payloadJson);
+                    dynamic json = JsonConvert.DeserializeObject(payloadJson);
                     if (json != null)
                     {
                         string pid = json.PatientId;

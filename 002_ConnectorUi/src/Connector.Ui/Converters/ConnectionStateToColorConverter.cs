@@ -16,7 +16,7 @@ public class ConnectionStateToColorConverter : IValueConverter
                 ConnectionState.Failed => Colors.Red,
                 _ => Colors.Gray
             }
-            : (object)Colors.Gray;
+            : Colors.Gray;
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)

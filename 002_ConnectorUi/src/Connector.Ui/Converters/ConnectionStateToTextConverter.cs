@@ -16,7 +16,7 @@ internal class ConnectionStateToTextConverter : IValueConverter
                 ConnectionState.Failed => "Disconnected",
                 _ => "Unknown"
             }
-            : (object)"Unknown";
+            : "Unknown";
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)

@@ -93,8 +93,7 @@ internal sealed partial class CloudConnectionManager(
             {
                 try
                 {
-                    var c = await GetHmacCredentialsAsync(cancellationToken);
-                    credentials = c;
+                    credentials = await GetHmacCredentialsAsync(cancellationToken);
                 }
                 catch (Exception e)
                 {

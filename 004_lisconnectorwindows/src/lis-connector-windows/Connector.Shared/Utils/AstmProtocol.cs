@@ -105,7 +105,7 @@ public static class AstmProtocol
         // From frame number through ETX/ETB inclusive
         int checksumDataLength = etxIndex - 1;  // From index 1 to etxIndex inclusive
         byte[] checksumData = new byte[checksumDataLength + 1];
-        System.Array.Copy(frameBytes, 1, checksumData, 0, checksumDataLength + 1);
+        Array.Copy(frameBytes, 1, checksumData, 0, checksumDataLength + 1);
         
         if (!ValidateChecksum(checksumData, checksum))
             return null;
@@ -151,7 +151,7 @@ public static class AstmProtocol
         // Per ASTM spec: sum from frame number through ETX/ETB inclusive
         byte[] checksumData = new byte[1 + dataBytes.Length + 1];  // frameNum + data + terminator
         checksumData[0] = frameNumByte;
-        System.Array.Copy(dataBytes, 0, checksumData, 1, dataBytes.Length);
+        Array.Copy(dataBytes, 0, checksumData, 1, dataBytes.Length);
         checksumData[checksumData.Length - 1] = terminator;
         
         string checksum = CalculateChecksum(checksumData);

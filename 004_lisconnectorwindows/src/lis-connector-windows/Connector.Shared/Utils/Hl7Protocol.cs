@@ -44,7 +44,7 @@ public static class Hl7Protocol
         // Extract message content (skip VT and FS CR)
         int contentLength = messageBytes.Length - 3;
         byte[] contentBytes = new byte[contentLength];
-        System.Array.Copy(messageBytes, 1, contentBytes, 0, contentLength);
+        Array.Copy(messageBytes, 1, contentBytes, 0, contentLength);
         
         encoding ??= Encoding.UTF8;
         string content = encoding.GetString(contentBytes);
@@ -226,15 +226,15 @@ public static class Hl7Protocol
         
         return new MshSegment
         {
-            SendingApplication = (fields.Length > 2 ? fields[2] : "") ?? "",
-            SendingFacility = (fields.Length > 3 ? fields[3] : "") ?? "",
-            ReceivingApplication = (fields.Length > 4 ? fields[4] : "") ?? "",
-            ReceivingFacility = (fields.Length > 5 ? fields[5] : "") ?? "",
-            Timestamp = (fields.Length > 6 ? fields[6] : "") ?? "",
-            MessageType = (fields.Length > 8 ? fields[8] : "") ?? "",
-            MessageControlId = (fields.Length > 9 ? fields[9] : "") ?? "",
-            ProcessingId = (fields.Length > 10 ? fields[10] : "") ?? "",
-            VersionId = (fields.Length > 11 ? fields[11] : "") ?? ""
+            SendingApplication = fields.Length > 2 ? fields[2] : "",
+            SendingFacility = fields.Length > 3 ? fields[3] : "",
+            ReceivingApplication = fields.Length > 4 ? fields[4] : "",
+            ReceivingFacility = fields.Length > 5 ? fields[5] : "",
+            Timestamp = fields.Length > 6 ? fields[6] : "",
+            MessageType = fields.Length > 8 ? fields[8] : "",
+            MessageControlId = fields.Length > 9 ? fields[9] : "",
+            ProcessingId = fields.Length > 10 ? fields[10] : "",
+            VersionId = fields.Length > 11 ? fields[11] : ""
         };
     }
     
