@@ -13,7 +13,7 @@ public class ConnectionStateToColorConverter : IValueConverter
             ? state switch
             {
                 ConnectionState.Connected => Colors.Green,
-                ConnectionState.Failed => Colors.Red,
+                ConnectionState.Disconnected => Colors.Red,
                 _ => Colors.Gray
             }
             : Colors.Gray;

@@ -13,7 +13,7 @@ internal class ConnectionStateToTextConverter : IValueConverter
             ? state switch
             {
                 ConnectionState.Connected => "Connected",
-                ConnectionState.Failed => "Disconnected",
+                ConnectionState.Disconnected => "Disconnected",
                 _ => "Unknown"
             }
             : "Unknown";
