@@ -217,8 +217,8 @@ internal sealed class UserMappingService : IUserMappingService
             }
             else
             {
-                var lantalixUser = new CloudUser { Id = user.Id, Username = user.Name };
-                await dbContext.CloudUsers.AddAsync(lantalixUser);
+                var cloudUser = new CloudUser { Id = user.Id, Username = user.Name };
+                await dbContext.CloudUsers.AddAsync(cloudUser);
                 added++;
             }
         }
