@@ -14,8 +14,8 @@ using Lantalix.Services.LantalixConnector.Shared.Models.Extension;
 using Lantalix.Services.LantalixConnector.Shared.Models.Document;
 using Lantalix.Services.LantalixConnector.Shared.Models.Upload;
 using Lantalix.Services.LantalixConnector.Shared.Models.Audit;
-using CloudUserModel = Lantalix.Services.LantalixConnector.Shared.Models;
-using LocalUserModel = Lantalix.Connector.NamedPipes.Models;
+using CloudModels = Lantalix.Services.LantalixConnector.Shared.Models;
+using LocalModels = Lantalix.Connector.NamedPipes.Models;
 
 namespace Connector.Service.Lantalix.Cloud;
 
@@ -85,11 +85,11 @@ internal sealed class CloudRequestDispatcher
         connection.On<SetAsMostRecentVersionRequest>("SetAsMostRecentVersionAsync", request => HandleSignalRRequest(
             token => ProcessSetAsMostRecentVersionRequest(connection, request, token), nameof(ProcessSetAsMostRecentVersionRequest)));
 
-        connection.On<CloudUserModel.Sync.GetAllSyncsRequest>("GetAllSyncsAsync", request => HandleSignalRRequest(
+        connection.On<CloudModels.Sync.GetAllSyncsRequest>("GetAllSyncsAsync", request => HandleSignalRRequest(
             token => ProcessGetAllSyncsRequest(connection, request, token), nameof(ProcessGetAllSyncsRequest)));
     }
 
-    private Task HandleSignalRRequest(Func<System.Threading.CancellationToken, Task> processMethod, string methodName)
+    private Task HandleSignalRRequest(Func<CancellationToken, Task> processMethod, string methodName)
     {
         _ = Task.Run(async () =>
         {
@@ -118,7 +118,7 @@ internal sealed class CloudRequestDispatcher
         return Task.CompletedTask;   // the hub client goes on to the next request while this one runs
     }
 
-    private async Task<LantalixUser> MapUserAsync(string userId, System.Threading.CancellationToken cancellationToken = default)
+    private async Task<LantalixUser> MapUserAsync(string userId, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -168,7 +168,7 @@ internal sealed class CloudRequestDispatcher
         }
     }
 
-    private async Task ProcessSearchRequest(HubConnection connection, SearchRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessSearchRequest(HubConnection connection, SearchRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -182,7 +182,7 @@ internal sealed class CloudRequestDispatcher
                 CallId = request.CallId,
                 Page = request.Page,
                 PageSize = request.PageSize,
-                State = CloudUserModel.ResponseState.Successful,
+                State = CloudModels.ResponseState.Successful,
                 DocumentData = result.DocumentData.ConvertAll(d => d.MapToDocumentData()),
                 TotalDocumentsFound = result.TotalDocumentsFound
             };
@@ -198,13 +198,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("SearchHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Search.SearchResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetTemplateRequest(HubConnection connection, GetTemplateRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetTemplateRequest(HubConnection connection, GetTemplateRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -214,7 +214,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 Templates = localResponse.Templates.ConvertAll(t => t.MapToTemplateInfo()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetTemplatesHandlerAsync", response, cancellationToken);
@@ -227,23 +227,23 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetTemplatesHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Template.GetTemplateResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetTemplateGroupRequest(HubConnection connection, GetTemplateGroupRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetTemplateGroupRequest(HubConnection connection, GetTemplateGroupRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
-            var localResponse = await _gatewayConnection.GetTemplateGroupsAsync(new LocalUserModel.Template.GetTemplateGroupsRequest(), cancellationToken);
+            var localResponse = await _gatewayConnection.GetTemplateGroupsAsync(new LocalModels.Template.GetTemplateGroupsRequest(), cancellationToken);
 
             var response = new global::Lantalix.Services.LantalixConnector.Shared.Models.Template.GetTemplateGroupResponse
             {
                 CallId = request.CallId,
                 TemplateGroups = localResponse.Groups.ConvertAll(g => g.MapToTemplateInfo()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetTemplateGroupsHandlerAsync", response, cancellationToken);
@@ -256,23 +256,23 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetTemplateGroupsHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Template.GetTemplateGroupResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetExtensionsRequest(HubConnection connection, GetExtensionsRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetExtensionsRequest(HubConnection connection, GetExtensionsRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
-            var localResponse = await _gatewayConnection.GetAllExtensionsAsync(new LocalUserModel.Extension.GetExtensionsRequest(), cancellationToken);
+            var localResponse = await _gatewayConnection.GetAllExtensionsAsync(new LocalModels.Extension.GetExtensionsRequest(), cancellationToken);
 
             var response = new global::Lantalix.Services.LantalixConnector.Shared.Models.Extension.GetExtensionsResponse
             {
                 CallId = request.CallId,
                 Extensions = localResponse.Extensions.ConvertAll(ext => new global::Lantalix.Services.LantalixConnector.Shared.Models.Extension.Extensions { Extension = ext }),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetExtensionsHandlerAsync", response, cancellationToken);
@@ -285,13 +285,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetExtensionsHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Extension.GetExtensionsResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetLinkedFilesRequest(HubConnection connection, GetLinkedFilesForDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetLinkedFilesRequest(HubConnection connection, GetLinkedFilesForDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -307,7 +307,7 @@ internal sealed class CloudRequestDispatcher
                 DocumentState = localResponse.DocumentState,
                 LinkedFilesState = localResponse.LinkedFilesState,
                 HasLinks = localResponse.LinkedFiles.Count > 0,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
             await connection.InvokeAsync("GetLinkedFilesForDocumentHandlerAsync", response, cancellationToken);
         }
@@ -319,13 +319,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetLinkedFilesForDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.GetLinkedFilesResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetDataForDocumentRequest(HubConnection connection, GetDataForDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetDataForDocumentRequest(HubConnection connection, GetDataForDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -342,7 +342,7 @@ internal sealed class CloudRequestDispatcher
                 DocumentState = localResponse.DocumentState,
                 DataState = localResponse.DataState,
                 FileName = localResponse.FileName,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetDataForDocumentHandlerAsync", response, cancellationToken);
@@ -355,17 +355,17 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetDataForDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.GetDataForDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed,
+                    State = CloudModels.ResponseState.Failed,
                     DocumentId = request.DocumentId,
                     Base64Content = string.Empty,
                     MimeType = string.Empty,
                     FileName = string.Empty
-                }, System.Threading.CancellationToken.None);
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetThumbnailForDocumentRequest(HubConnection connection, GetThumbnailForDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetThumbnailForDocumentRequest(HubConnection connection, GetThumbnailForDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -382,7 +382,7 @@ internal sealed class CloudRequestDispatcher
                 MimeType = localResponse.MimeType,
                 FileName = string.Empty,
                 DocumentState = localResponse.DocumentState,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetThumbnailForDocumentHandlerAsync", response, cancellationToken);
@@ -395,17 +395,17 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetThumbnailForDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.GetThumbnailForDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed,
+                    State = CloudModels.ResponseState.Failed,
                     DocumentId = request.DocumentId,
                     Base64Content = string.Empty,
                     MimeType = string.Empty,
                     FileName = string.Empty
-                }, System.Threading.CancellationToken.None);
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetIndexesRequest(HubConnection connection, GetIndexesRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetIndexesRequest(HubConnection connection, GetIndexesRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -415,7 +415,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 Indexes = localResponse.Indexes.ConvertAll(i => i.MapToIndexInfo()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetIndexesHandlerAsync", response, cancellationToken);
@@ -428,13 +428,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetIndexesHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Template.GetIndexesResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetDocumentProtectionsRequest(HubConnection connection, GetDocumentProtectionsRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetDocumentProtectionsRequest(HubConnection connection, GetDocumentProtectionsRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -444,7 +444,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentProtections = localResponse.DocumentProtections.ConvertAll(p => p.MapToDocumentProtection()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetDocumentProtectionsHandlerAsync", response, cancellationToken);
@@ -457,13 +457,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetDocumentProtectionsHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Search.GetDocumentProtectionsResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessUpdateDocumentRequest(HubConnection connection, UpdateDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessUpdateDocumentRequest(HubConnection connection, UpdateDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -476,7 +476,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentId = localResponse.DocumentId,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("UpdateDocumentHandlerAsync", response, cancellationToken);
@@ -489,13 +489,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("UpdateDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.UpdateDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessDeleteDocumentRequest(HubConnection connection, DeleteDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessDeleteDocumentRequest(HubConnection connection, DeleteDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -508,7 +508,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentId = localResponse.DocumentId,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("DeleteDocumentHandlerAsync", response, cancellationToken);
@@ -521,13 +521,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("DeleteDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.DeleteDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessUploadDocumentRequest(HubConnection connection, UploadDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessUploadDocumentRequest(HubConnection connection, UploadDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -540,7 +540,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentId = localResponse.DocumentId,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("UploadDocumentHandlerAsync", response, cancellationToken);
@@ -553,13 +553,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("UploadDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Upload.UploadDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessUploadNewVersionRequest(HubConnection connection, UploadNewVersionRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessUploadNewVersionRequest(HubConnection connection, UploadNewVersionRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -572,7 +572,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentId = localResponse.DocumentId,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("UploadNewVersionHandlerAsync", response, cancellationToken);
@@ -585,13 +585,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("UploadNewVersionHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Upload.UploadDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetAuditRequest(HubConnection connection, GetAuditRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetAuditRequest(HubConnection connection, GetAuditRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -606,7 +606,7 @@ internal sealed class CloudRequestDispatcher
                 DocumentId = localResponse.DocumentId,
                 AuditUsers = localResponse.AuditUsers.ConvertAll(u => u.MapToAuditUser()),
                 AuditEntries = localResponse.AuditEntries.ConvertAll(e => e.MapToAuditEntry()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetAuditHandlerAsync", response, cancellationToken);
@@ -619,13 +619,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetAuditHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Audit.GetAuditResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetAllVersionsForDocumentRequest(HubConnection connection, GetAllVersionsForDocumentRequest request, System.Threading.CancellationToken cancellationToken = default)
+    private async Task ProcessGetAllVersionsForDocumentRequest(HubConnection connection, GetAllVersionsForDocumentRequest request, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -638,7 +638,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentVersions = localResponse.DocumentVersions.ConvertAll(v => v.MapToDocumentVersion()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetAllVersionsForDocumentHandlerAsync", response, cancellationToken);
@@ -651,13 +651,13 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetAllVersionsForDocumentHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.GetAllVersionsForDocumentResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessSetAsMostRecentVersionRequest(HubConnection connection, SetAsMostRecentVersionRequest request, System.Threading.CancellationToken cancellationToken)
+    private async Task ProcessSetAsMostRecentVersionRequest(HubConnection connection, SetAsMostRecentVersionRequest request, CancellationToken cancellationToken)
     {
         try
         {
@@ -670,7 +670,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 DocumentId = localResponse.DocumentId,
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("SetAsMostRecentVersionHandlerAsync", response, cancellationToken);
@@ -683,14 +683,14 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("SetAsMostRecentVersionHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Document.SetAsMostRecentVersionResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed,
+                    State = CloudModels.ResponseState.Failed,
                     DocumentId = request.DocumentId
-                }, System.Threading.CancellationToken.None);
+                }, CancellationToken.None);
             }
         }
     }
 
-    private async Task ProcessGetAllSyncsRequest(HubConnection connection, CloudUserModel.Sync.GetAllSyncsRequest request, System.Threading.CancellationToken cancellationToken)
+    private async Task ProcessGetAllSyncsRequest(HubConnection connection, CloudModels.Sync.GetAllSyncsRequest request, CancellationToken cancellationToken)
     {
         try
         {
@@ -703,7 +703,7 @@ internal sealed class CloudRequestDispatcher
             {
                 CallId = request.CallId,
                 Syncs = localResponse.Syncs.ConvertAll(s => s.MapToSyncData()),
-                State = CloudUserModel.ResponseState.Successful
+                State = CloudModels.ResponseState.Successful
             };
 
             await connection.InvokeAsync("GetAllSyncsHandlerAsync", response, cancellationToken);
@@ -716,8 +716,8 @@ internal sealed class CloudRequestDispatcher
                 await connection.InvokeAsync("GetAllSyncsHandlerAsync", new global::Lantalix.Services.LantalixConnector.Shared.Models.Sync.GetAllSyncsResponse
                 {
                     CallId = request.CallId,
-                    State = CloudUserModel.ResponseState.Failed
-                }, System.Threading.CancellationToken.None);
+                    State = CloudModels.ResponseState.Failed
+                }, CancellationToken.None);
             }
         }
     }
