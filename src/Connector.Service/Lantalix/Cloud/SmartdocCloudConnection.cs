@@ -501,14 +501,14 @@ internal sealed class SmartdocCloudConnection
             var result = await _gatewayConnection.GetDocumentProtectionsAsync(
                 request.MapToGetDocumentProtectionsRequest(), cancellationToken);
 
-            var IndexesResponse = new global::Smartdoc.Services.SmartdocConnector.Shared.Models.Search.GetDocumentProtectionsResponse()
+            var documentProtectionsResponse = new global::Smartdoc.Services.SmartdocConnector.Shared.Models.Search.GetDocumentProtectionsResponse()
             {
                 CallId = request.CallId,
                 DocumentProtections = result.DocumentProtections.ConvertAll(p => p.MapToDocumentProtection()),
                 State = global::Smartdoc.Services.SmartdocConnector.Shared.Models.ResponseState.Success
             };
 
-            await _signalRConnection!.InvokeAsync("GetDocumentProtectionsHandlerAsync", IndexesResponse,
+            await _signalRConnection!.InvokeAsync("GetDocumentProtectionsHandlerAsync", documentProtectionsResponse,
                 cancellationToken);
         }
         catch (Exception ex)
@@ -1114,9 +1114,7 @@ internal sealed class SmartdocCloudConnection
                 using var scope = _serviceScopeFactory.CreateScope();
                 var userMappingService = scope.ServiceProvider.GetRequiredService<IUserMappingService>();
 
-                var result = await userMappingService.RunMappingAsync(cancellationToken);
-
-                var mappingsCount = result;
+                var mappingsCount = await userMappingService.RunMappingAsync(cancellationToken);
                 _logger.LogInformation("User mapping completed on connection with {mappingsCount} mappings", mappingsCount);
             }
             catch (Exception e)
