@@ -147,6 +147,7 @@ namespace Connector.UI.Core
             catch (Exception e)
             {
                 Logger.Write("Ошибка создания архива", e);
+                archivePath = String.Empty;
             }
             return archivePath;
         }

@@ -138,7 +138,7 @@ namespace Connector.UI.Core
                     From = NLog.Layouts.Layout.FromString(cs.Username)
                 };
 
-                var to = cs.NotifyRecepients.Aggregate(string.Empty, (current, recipient) => current + recipient + ";");
+                var to = cs.NoticesErrorsRecipients.Aggregate(string.Empty, (current, recipient) => current + recipient + ";");
 
                 mailTarget.To = NLog.Layouts.Layout.FromString(to);
 
@@ -285,18 +285,19 @@ namespace Connector.UI.Core
                 var newDoc = System.Xml.Linq.XDocument.Load(filePath);
 
                 // обявляем неймспейс
-                System.Xml.Linq.XNamespace nLog = "http://www.w3.org/2001/XMLSchema-instance";
+                System.Xml.Linq.XNamespace nLog = newDoc.Root?.GetDefaultNamespace();
+                System.Xml.Linq.XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
 
                 var newTarget = new System.Xml.Linq.XElement(nLog + "target");
                 newTarget.Add(new System.Xml.Linq.XAttribute("name", "updateMail"));
-                newTarget.Add(new System.Xml.Linq.XAttribute(nLog + "type", "Mail"));
+                newTarget.Add(new System.Xml.Linq.XAttribute(xsi + "type", "Mail"));
                 newTarget.Add(new System.Xml.Linq.XAttribute("layout", "${date:format=HH\\:mm\\:ss.fff}|${level:uppercase=true} : ${message}"));
                 newTarget.Add(new System.Xml.Linq.XAttribute("useSystemNetMailSettings", cs.UseAd));
                 newTarget.Add(new System.Xml.Linq.XAttribute("smtpServer", cs.Host));
                 newTarget.Add(new System.Xml.Linq.XAttribute("smtpPort", cs.Port));
                 newTarget.Add(new System.Xml.Linq.XAttribute("smtpAuthentication", mailTarget.SmtpAuthentication));
-                newTarget.Add(new System.Xml.Linq.XAttribute("smtpUserName", mailTarget.SmtpUserName));
-                newTarget.Add(new System.Xml.Linq.XAttribute("smtpPassword", mailTarget.SmtpPassword));
+                newTarget.Add(new System.Xml.Linq.XAttribute("smtpUserName", cs.Username));
+                newTarget.Add(new System.Xml.Linq.XAttribute("smtpPassword", cs.Password));
                 newTarget.Add(new System.Xml.Linq.XAttribute("enableSsl", mailTarget.EnableSsl));
                 newTarget.Add(new System.Xml.Linq.XAttribute("from", cs.Username));
                 newTarget.Add(new System.Xml.Linq.XAttribute("to", to));

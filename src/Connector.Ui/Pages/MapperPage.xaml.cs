@@ -97,6 +97,12 @@ public partial class MapperPage : ContentPage
             CloudUser? cloudUser = null;
             if (sender is DropGestureRecognizer dropRecognizer)
             {
+                // Reset visual feedback, DragLeave is not raised on drop
+                if (dropRecognizer.Parent is Border dropBorder)
+                {
+                    dropBorder.BackgroundColor = Color.FromArgb("#E3F2FD");
+                }
+
                 // Try to get CloudUser from the Border's BindingContext
                 // Border's BindingContext should be CloudUser from the ItemsControl ItemTemplate
                 if (dropRecognizer.Parent is Border border && border.BindingContext is CloudUser user)
