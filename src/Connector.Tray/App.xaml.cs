@@ -203,7 +203,7 @@ namespace Connector.Tray
                 if (config.Devices.Count == 0)
                 {
                     Log("No devices configured, showing Login/Setup window");
-                    var login = new LoginWindow();
+                    var login = System.Windows.Application.Current.MainWindow as LoginWindow ?? new LoginWindow();
                     System.Windows.Application.Current.MainWindow = login;
                     login.Show();
                     login.Activate();

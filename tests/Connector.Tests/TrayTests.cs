@@ -57,13 +57,21 @@ public class TrayExportLogsTests
 
             var zipPath = ExportLogs.Export(Path.Combine(root, "desktop"), logs, queue, config, retentionDays: 7);
 
-            using var zip = ZipFile.OpenRead(zipPath);
-            Assert.Equal(new[] { "config.redacted.json", "logs/connector-20261210.log", "queue/frame1.json" },
-                zip.Entries.Select(e => e.FullName).OrderBy(n => n));
-            var redacted = new StreamReader(zip.GetEntry("config.redacted.json")!.Open()).ReadToEnd();
-            Assert.DoesNotContain("top-secret", redacted);
-            Assert.Contains("\"ConnectorKey\":\"[REDACTED]\"", redacted);
-            Assert.Contains("\"Name\": \"A\"", redacted);
+            using (var zip = ZipFile.OpenRead(zipPath))
+            {
+                Assert.Equal(new[] { "config.redacted.json", "logs/connector-20261210.log", "queue/frame1.json" },
+                    zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+                var redacted = new StreamReader(zip.GetEntry("config.redacted.json")!.Open()).ReadToEnd();
+                Assert.DoesNotContain("top-secret", redacted);
+                Assert.Contains("\"ConnectorKey\":\"[REDACTED]\"", redacted);
+                Assert.Contains("\"Name\": \"A\"", redacted);
+            }
+
+            // Exported again at once, from a config that spells the key its own way
+            File.WriteAllText(config, "{ \"devices\": [ { \"connectorKey\": \"top-secret-key-2\" } ] }");
+            using var again = ZipFile.OpenRead(ExportLogs.Export(Path.Combine(root, "desktop"), logs, queue, config, retentionDays: 7));
+            Assert.Equal("{ \"devices\": [ { \"connectorKey\":\"[REDACTED]\" } ] }",
+                new StreamReader(again.GetEntry("config.redacted.json")!.Open()).ReadToEnd());
         }
         finally
         {

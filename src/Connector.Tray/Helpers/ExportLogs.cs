@@ -56,7 +56,8 @@ namespace Connector.Tray.Helpers
                     }
                 }
 
-                // Create zip
+                // Create zip (an export from the same second is replaced)
+                File.Delete(zipPath);
                 ZipFile.CreateFromDirectory(tmpDir, zipPath);
                 return zipPath;
             }
@@ -131,7 +132,7 @@ namespace Connector.Tray.Helpers
                 }
 
                 sb.Append(json.Substring(i, idx - i));
-                sb.Append($"\"{propertyName}\"");
+                sb.Append(json.Substring(idx, propertyName.Length + 2));
 
                 var colon = json.IndexOf(':', idx + propertyName.Length + 2);
                 if (colon == -1)
@@ -186,7 +187,7 @@ namespace Connector.Tray.Helpers
 
                 var propName = idx == idx1 ? "token" : "ingestToken";
                 sb.Append(json.Substring(i, idx - i));
-                sb.Append($"\"{propName}\"");
+                sb.Append(json.Substring(idx, propName.Length + 2));
 
                 var colon = json.IndexOf(':', idx + propName.Length + 2);
                 if (colon == -1)

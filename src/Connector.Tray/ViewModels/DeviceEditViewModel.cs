@@ -74,7 +74,7 @@ namespace Connector.Tray.ViewModels
 
         [ObservableProperty]
         private StopBits _stopBits;
-        public ObservableCollection<string> StopBitOptions { get; } = new ObservableCollection<string> { "None", "One", "Two", "OnePointFive" };
+        public ObservableCollection<string> StopBitOptions { get; } = new ObservableCollection<string> { "One", "Two", "OnePointFive" };
 
         // Network Props
         [ObservableProperty]
@@ -177,14 +177,20 @@ namespace Connector.Tray.ViewModels
                 AvailablePorts.Add(port);
             }
 
-            if (AvailablePorts.Count == 0)
+            // The saved port stays, even when it is not present now
+            if (!string.IsNullOrEmpty(SelectedPort) && !AvailablePorts.Contains(SelectedPort))
             {
-                AvailablePorts.Add("No ports");
+                AvailablePorts.Add(SelectedPort);
             }
 
             if (string.IsNullOrEmpty(SelectedPort) || !AvailablePorts.Contains(SelectedPort))
             {
                 SelectedPort = AvailablePorts.FirstOrDefault() ?? "COM1";
+            }
+
+            if (AvailablePorts.Count == 0)
+            {
+                AvailablePorts.Add("No ports");
             }
         }
 
@@ -197,12 +203,15 @@ namespace Connector.Tray.ViewModels
                 AvailablePrinters.Add(printer);
             }
 
-            if (AvailablePrinters.Count == 0) AvailablePrinters.Add("No printers found");
+            // The saved printer stays, even when it is not installed now
+            if (!string.IsNullOrEmpty(PrinterName) && !AvailablePrinters.Contains(PrinterName)) AvailablePrinters.Add(PrinterName);
 
             if (string.IsNullOrEmpty(PrinterName) || !AvailablePrinters.Contains(PrinterName))
             {
                 PrinterName = AvailablePrinters.FirstOrDefault() ?? "";
             }
+
+            if (AvailablePrinters.Count == 0) AvailablePrinters.Add("No printers found");
         }
 
         [RelayCommand]

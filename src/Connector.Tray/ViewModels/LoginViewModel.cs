@@ -43,6 +43,8 @@ namespace Connector.Tray.ViewModels
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(IsAnalyzer))]
         [NotifyPropertyChangedFor(nameof(IsPrinter))]
+        [NotifyPropertyChangedFor(nameof(IsSerialMode))]
+        [NotifyPropertyChangedFor(nameof(IsNetworkMode))]
         private DeviceType _selectedType;
 
         public bool IsAnalyzer => SelectedType == DeviceType.Analyzer;
@@ -72,7 +74,7 @@ namespace Connector.Tray.ViewModels
         public ObservableCollection<int> BaudRates { get; } = new() { 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200 };
         public ObservableCollection<int> DataBitOptions { get; } = new() { 7, 8 };
         public ObservableCollection<string> ParityOptions { get; } = new() { "None", "Even", "Odd", "Mark", "Space" };
-        public ObservableCollection<string> StopBitOptions { get; } = new() { "None", "One", "Two", "OnePointFive" };
+        public ObservableCollection<string> StopBitOptions { get; } = new() { "One", "Two", "OnePointFive" };
 
         [ObservableProperty]
         public string _selectedPort = "COM1";
@@ -129,13 +131,13 @@ namespace Connector.Tray.ViewModels
                 AvailablePorts.Add(p);
             }
             
+            // Re-select first available or default
+            SelectedPort = AvailablePorts.FirstOrDefault() ?? "COM1";
+            
             if (AvailablePorts.Count == 0)
             {
                 AvailablePorts.Add("No ports");
             }
-            
-            // Re-select first available or default
-            SelectedPort = AvailablePorts.FirstOrDefault() ?? "COM1";
         }
 
         [RelayCommand]
@@ -147,12 +149,12 @@ namespace Connector.Tray.ViewModels
                 AvailablePrinters.Add(printer);
             }
 
+            PrinterName = AvailablePrinters.FirstOrDefault() ?? "";
+
             if (AvailablePrinters.Count == 0)
             {
                 AvailablePrinters.Add("No printers found");
             }
-
-            PrinterName = AvailablePrinters.FirstOrDefault() ?? "";
         }
 
         [RelayCommand]
