@@ -33,6 +33,9 @@ public class SharedLibraryTests
         Assert.Equal("ACK^Q03", Hl7Protocol.ExtractMessageType(q03));
         Assert.Contains("\rMSA|AE|Q1|", q03);
         Assert.EndsWith("\rERR|207|\r", q03);
+
+        var path = @"D:\T\results|1";
+        Assert.Equal(path, Hl7Protocol.DecodeEscapeSequences(Hl7Protocol.EncodeEscapeSequences(path)));
     }
 
     [Fact]
@@ -64,6 +67,8 @@ public class SharedLibraryTests
         Assert.Equal("H|\\^&|||XP-100", frame.Data);
         Assert.Equal("C6", frame.Checksum);                              // ('1' + "H|\\^&|||XP-100" + ETB) = 1222, mod 256 = 0xC6
         Assert.True(AstmProtocol.ParseFrame(AstmProtocol.BuildFrame(7, "L|1|N", true))!.IsFinalFrame);
+
+        Assert.Equal("Doe^F^1980", AstmProtocol.DecodeEscapeSequences(AstmProtocol.EncodeEscapeSequences("Doe^F^1980")));
     }
 
     [Fact]
@@ -90,6 +95,10 @@ public class SharedLibraryTests
         Assert.Null(assembler.AppendData(new byte[] { 0x00, 0x41 }.Concat(bytes[..20]).ToArray()));  // noise before VT
         Assert.Null(assembler.AppendData(bytes[20..^1]));
         Assert.Equal(Oru, assembler.AppendData(bytes[^1..]));
+
+        // A delimited block that is no message, then a message in the same chunk
+        var notMessage = Hl7Protocol.BuildMessage("PID|1||P123|||DOE^JANE||19800101|F\rNTE|1||Sample received late at the laboratory, rerun of the full blood count requested by the ward\r");
+        Assert.Equal(Oru, assembler.AppendData(notMessage.Concat(bytes).ToArray()));
     }
 
     [Fact]
@@ -114,6 +123,12 @@ public class SharedLibraryTests
         Assert.Null(assembler.AppendData(AstmProtocol.BuildFrame(1, "H|\\^&\rP|1\r", false)));
         Assert.Null(assembler.AppendData(AstmProtocol.BuildFrame(3, "R|lost\r", false)));      // frame 2 missing
         Assert.Equal("H|\\^&\rL|1|N\r", assembler.AppendData(AstmProtocol.BuildFrame(1, "H|\\^&\rL|1|N\r", true)));
+
+        // The analyzer gives up after frame 2 and starts again with frame 1
+        Assert.Null(assembler.AppendData(AstmProtocol.BuildFrame(1, "H|\\^&\rP|1\r", false)));
+        Assert.Null(assembler.AppendData(AstmProtocol.BuildFrame(2, "O|1|S001\r", false)));
+        Assert.Null(assembler.AppendData(AstmProtocol.BuildFrame(1, "H|\\^&\rP|2\r", false)));
+        Assert.Equal("H|\\^&\rP|2\rL|1|N\r", assembler.AppendData(AstmProtocol.BuildFrame(2, "L|1|N\r", true)));
     }
 
     [Fact]
@@ -193,7 +208,8 @@ public class BaseDirTests
         Assert.Equal("UTF-8", device.Network.Encoding);
 
         File.WriteAllText(Paths.ConfigPath(), "{ not json");
-        Assert.Empty(ConfigStore.Load().Devices);                       // unreadable config: defaults
+        Assert.Throws<InvalidDataException>(() => ConfigStore.Load());     // unreadable config: an error, not defaults
+        Assert.Equal("{ not json", File.ReadAllText(Paths.ConfigPath()));
     }
 
     [Fact]

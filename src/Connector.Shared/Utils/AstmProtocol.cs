@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Connector.Shared.Utils;
 
@@ -173,11 +174,14 @@ public static class AstmProtocol
         if (string.IsNullOrEmpty(data))
             return data;
         
-        return data
-            .Replace("&F&", "|")   // Field delimiter
-            .Replace("&R&", "\\")  // Repeat delimiter
-            .Replace("&S&", "^")   // Component delimiter
-            .Replace("&E&", "&");  // Escape character
+        // In one pass, so that a sequence is never read across an escaped escape character
+        return Regex.Replace(data, "&([FRSE])&", m => m.Groups[1].Value switch
+        {
+            "F" => "|",    // Field delimiter
+            "R" => "\\",   // Repeat delimiter
+            "S" => "^",    // Component delimiter
+            _ => "&"       // Escape character
+        });
     }
     
     /// <summary>

@@ -27,7 +27,7 @@ public static class ConfigStore
             var json = File.ReadAllText(path);
             return JsonConvert.DeserializeObject<AppConfig>(json) ?? new AppConfig();
         }
-        catch { return new AppConfig(); }
+        catch (Exception ex) { throw new InvalidDataException($"Cannot read {path}: {ex.Message}", ex); }
     }
 
     public static void Save(AppConfig cfg)

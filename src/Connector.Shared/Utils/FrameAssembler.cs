@@ -126,10 +126,11 @@ public sealed class FrameAssembler
         // Check if this is the expected frame number
         if (frame.FrameNumber != _expectedAstmFrameNumber)
         {
-            // Out of sequence - reset buffer
+            // Out of sequence - reset buffer; a frame 1 starts the new message
             _astmMessageBuffer.Clear();
             _expectedAstmFrameNumber = 1;
-            continue;
+            if (frame.FrameNumber != 1)
+                continue;
         }
 
         // Add frame data to assembly buffer
@@ -221,6 +222,9 @@ public sealed class FrameAssembler
                 {
                     return hl7Message.RawContent;
                 }
+
+                // Not a message: look for the next one from the start of what is left
+                i = 0;
             }
         }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Connector.Shared.Utils;
 
@@ -163,13 +165,16 @@ public static class Hl7Protocol
         if (string.IsNullOrEmpty(data))
             return data;
         
-        return data
-            .Replace("\\F\\", "|")    // Field separator
-            .Replace("\\S\\", "^")    // Component separator
-            .Replace("\\T\\", "&")    // Subcomponent separator
-            .Replace("\\R\\", "~")    // Repeat separator
-            .Replace("\\.br\\", "\r") // Carriage return break
-            .Replace("\\E\\", "\\");  // Escape character
+        // In one pass, so that a sequence is never read across an escaped escape character
+        return Regex.Replace(data, @"\\(F|S|T|R|\.br|E)\\", m => m.Groups[1].Value switch
+        {
+            "F" => "|",     // Field separator
+            "S" => "^",     // Component separator
+            "T" => "&",     // Subcomponent separator
+            "R" => "~",     // Repeat separator
+            ".br" => "\r",  // Carriage return break
+            _ => "\\"       // Escape character
+        });
     }
     
     /// <summary>
@@ -277,12 +282,14 @@ public static class Hl7Protocol
         return mshInfo?.SendingApplication;
     }
     
+    private static long _lastMessageControlId = DateTime.UtcNow.Ticks;
+
     /// <summary>
     /// Generate unique message control ID
     /// </summary>
     private static string GenerateMessageControlId()
     {
-        return (DateTime.UtcNow.Ticks % 1000000).ToString("D6");
+        return (Interlocked.Increment(ref _lastMessageControlId) % 1000000).ToString("D6");
     }
 
     /// <summary>
