@@ -9,12 +9,12 @@ namespace Connector.Tests;
 [Collection("Service")]
 public class DicomTests(ServiceFixture fx)
 {
-    private static string Run(string tool, string args)
+    private static string Run(string tool, string args, int exitCode = 0)
     {
         using var process = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardError = true, RedirectStandardOutput = true })!;
         var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{tool} {args}: {output}");
+        Assert.True(process.ExitCode == exitCode, $"{tool} {args}: {output}");
         return output;
     }
 
@@ -104,5 +104,23 @@ public class DicomTests(ServiceFixture fx)
 
         Store(image);
         await ServiceFixture.Until(() => File.Exists(Uploaded(c)) && Row(c)!.Status == QueueItemStatus.Synced, 60);
+
+        // An image that can't be queued fails its C-STORE, and is queued when it is sent again
+        const string d = "1.2.826.0.1.3680043.10.99.14";
+        var second = Image(d, d + ".1.1", "PAT014", "DOE^JOHN");
+        var db = Path.Combine(Paths.AppData, "connector.db");
+        File.Move(db, db + ".held");
+        Directory.CreateDirectory(db);
+        try
+        {
+            Run("storescu", $"-aec GALVORO_SCP 127.0.0.1 {ServiceFixture.DicomPort} {second}", exitCode: 1);
+        }
+        finally
+        {
+            Directory.Delete(db);
+            File.Move(db + ".held", db);
+        }
+        Store(second);
+        Assert.NotNull(Row(d));
     }
 }

@@ -235,8 +235,11 @@ public class ServiceTests(ServiceFixture fx)
         Assert.True(File.Exists(queued));                                                // not before its 5 s delay
         Assert.DoesNotContain(fx.Frames(), f => f.Contains("QUE0001"));
 
+        var cutShort = Path.Combine(Paths.QueueDir(), "00000000000000000_cut_short.json");
+        File.WriteAllText(cutShort, "{\"DeviceId\":\"" + fx.Config.Devices[0].Id + "\",\"Frame\":\"MSH|^~\\\\&|BC5");   // a file cut short by a crash
         await Task.Delay(BackoffPolicy.GetDelay(0));
         await drainer.DrainQueueAsync(CancellationToken.None);
+        File.Delete(cutShort);
         Assert.False(File.Exists(queued));
         Assert.Contains("\"X-Device-Name\":\"HL7 analyzer\"", await FrameContainingAsync("QUE0001"));
 

@@ -232,6 +232,7 @@ public class GalvoRoDicomService : DicomService, IDicomCStoreProvider, IDicomCEc
         catch (Exception ex)
         {
             DicomScpListener.StaticLogger?.Error(ex, "Failed to update internal queue DB");
+            throw;   // the image isn't queued for upload: the C-STORE fails, and the analyzer sends it again
         }
     }
 }

@@ -56,7 +56,17 @@ public sealed class Uploader
 
         foreach (var file in Directory.GetFiles(Paths.QueueDir(), "*.json").OrderBy(f => f))
         {
-            var item = JsonConvert.DeserializeObject<QueuedFrame>(File.ReadAllText(file));
+            QueuedFrame? item;
+            try
+            {
+                item = JsonConvert.DeserializeObject<QueuedFrame>(File.ReadAllText(file));
+            }
+            catch (JsonException ex)
+            {
+                // A file that can't be read (e.g. cut short by a crash) is skipped, and the others are still sent
+                _logger.Warning("Queued frame {File} can't be read: {Error}", Path.GetFileName(file), ex.Message);
+                continue;
+            }
             if (item == null || DateTime.UtcNow - item.LastAttempt < BackoffPolicy.GetDelay(item.Attempts))
                 continue;
 

@@ -74,7 +74,7 @@ internal sealed partial class CloudConnectionManager(
             {
                 if (!IsConnected)
                 {
-                    await DisposeConnectionCoreAsync();
+                    await DisposeConnectionAsync(_connection);
                 }
             }
 

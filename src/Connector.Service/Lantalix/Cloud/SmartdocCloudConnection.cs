@@ -99,6 +99,8 @@ internal sealed class SmartdocCloudConnection
             })
             .Build();
 
+        var registeredConnection = _signalRConnection;
+
         _signalRConnection.Closed += async error =>
         {
             if (error != null)
@@ -121,7 +123,7 @@ internal sealed class SmartdocCloudConnection
                 _logger.LogInformation("SignalR connection closed gracefully");
             }
 
-            await DisposeConnectionAsync();
+            await DisposeConnectionAsync(registeredConnection);
         };
 
         // REQUEST Methods: HandleSignalRRequest() + process method
@@ -1125,14 +1127,15 @@ internal sealed class SmartdocCloudConnection
     }
 
     /// <summary>
-    /// Disposes the current SignalR connection if it is not null.
+    /// Disposes the current SignalR connection if it is not null (given a closed connection: only while it is the current one).
     /// </summary>
-    private async Task DisposeConnectionAsync()
+    private async Task DisposeConnectionAsync(HubConnection? closedConnection = null)
     {
         await _connectionLock.WaitAsync();
         try
         {
-            await DisposeConnectionCoreAsync();
+            if (closedConnection == null || ReferenceEquals(_signalRConnection, closedConnection))
+                await DisposeConnectionCoreAsync();
         }
         finally
         {
