@@ -177,15 +177,14 @@ namespace Connector.Tray.ViewModels
                 AvailablePorts.Add(port);
             }
 
-            // The saved port stays, even when it is not present now
-            if (!string.IsNullOrEmpty(SelectedPort) && !AvailablePorts.Contains(SelectedPort))
-            {
-                AvailablePorts.Add(SelectedPort);
-            }
-
-            if (string.IsNullOrEmpty(SelectedPort) || !AvailablePorts.Contains(SelectedPort))
+            if (string.IsNullOrEmpty(SelectedPort))
             {
                 SelectedPort = AvailablePorts.FirstOrDefault() ?? "COM1";
+            }
+            else if (!AvailablePorts.Contains(SelectedPort))
+            {
+                // The saved port stays, even when it is not present now
+                AvailablePorts.Add(SelectedPort);
             }
 
             if (AvailablePorts.Count == 0)
@@ -203,12 +202,14 @@ namespace Connector.Tray.ViewModels
                 AvailablePrinters.Add(printer);
             }
 
-            // The saved printer stays, even when it is not installed now
-            if (!string.IsNullOrEmpty(PrinterName) && !AvailablePrinters.Contains(PrinterName)) AvailablePrinters.Add(PrinterName);
-
-            if (string.IsNullOrEmpty(PrinterName) || !AvailablePrinters.Contains(PrinterName))
+            if (string.IsNullOrEmpty(PrinterName))
             {
                 PrinterName = AvailablePrinters.FirstOrDefault() ?? "";
+            }
+            else if (!AvailablePrinters.Contains(PrinterName))
+            {
+                // The saved printer stays, even when it is not installed now
+                AvailablePrinters.Add(PrinterName);
             }
 
             if (AvailablePrinters.Count == 0) AvailablePrinters.Add("No printers found");
